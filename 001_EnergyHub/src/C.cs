@@ -2,7 +2,7 @@ using System;
 
 namespace EnergyHub
 {
-    internal static class C
+    internal static partial class C
     {
         public const string Guid = "com.energyhub.dsp";
         public const string Name = "星际能量枢纽塔";

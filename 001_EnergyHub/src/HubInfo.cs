@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace EnergyHub
 {
-    public class HubInfo
+    public partial class HubInfo
     {
         public int entityId;
         public int planetId;
@@ -98,7 +98,7 @@ namespace EnergyHub
         public float stockTimer;
     }
 
-    public class PeerRow
+    public partial class PeerRow
     {
         public int planetId, entityId;
         public string planetName;
