@@ -15,7 +15,7 @@ namespace EnergyHub
         Conflict,
     }
 
-    public static partial class Compat
+    public static class Compat
     {
         const string GenesisGuid = "org.LoShin.GenesisBook";
         const string GenesisAsm = "ProjectGenesis";

@@ -98,7 +98,7 @@ namespace EnergyHub
         public float stockTimer;
     }
 
-    public partial class PeerRow
+    public class PeerRow
     {
         public int planetId, entityId;
         public string planetName;

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace EnergyHub
 {
     // 材料
-    internal static partial class Items
+    internal static class Items
     {
         /// <summary>
         /// Defaults that Resolve overwrites only when it finds a matching item.

@@ -7,7 +7,7 @@ namespace EnergyHub
     /// <summary>
     /// 原版科幻 UI 素材，取自原版能量枢纽窗口。
     /// </summary>
-    internal static partial class Skin
+    internal static class Skin
     {
         public static Sprite PanelSprite;
         public static Color PanelColor = new Color(0.055f, 0.082f, 0.110f, 0.96f);
