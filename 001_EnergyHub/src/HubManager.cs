@@ -108,7 +108,7 @@ namespace EnergyHub
             foreach (var kv in dict)
             {
                 int eid = kv.Key;
-                if (eid >= pool.Length || pool[eid].id != eid || pool[eid].protoId != Proto.HubProtoId)
+                if (eid >= pool.Length || pool[eid].id != eid || pool[eid].protoId != C.ItemId)
                 {
                     if (dead == null) dead = new List<int>();
                     dead.Add(eid);
@@ -149,7 +149,7 @@ namespace EnergyHub
             for (int eid = 1; eid < cursor && eid < pool.Length; eid++)
             {
                 if (pool[eid].id != eid) continue;
-                if (pool[eid].protoId != Proto.HubProtoId) continue;
+                if (pool[eid].protoId != C.ItemId) continue;
 
                 if (!dict.TryGetValue(eid, out var info))
                 {

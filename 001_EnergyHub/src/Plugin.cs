@@ -154,7 +154,7 @@ namespace EnergyHub
         /// <summary>
         /// Removes every patch applied under this Harmony id when the plugin object is destroyed.
         /// </summary>
-        void OnDestroy() { _harmony?.UnpatchSelf(); }
+        void OnDestroy() { _harmony?.UnpatchAll(_harmony.Id); }
 
         // MOD 存档系统：随存档保存 / 重进游戏前清空
         public void Export(System.IO.BinaryWriter w) => HubManager.Export(w);

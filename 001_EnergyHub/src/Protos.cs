@@ -626,6 +626,18 @@ namespace EnergyHub
             return FindIn<RecipeProto>(LDB.recipes, p => p.ID == 300);
         }
 
+        /// <summary>First proto of the set's dataArray that matches, or null.</summary>
+        private static T FindIn<T>(ProtoSet<T> set, Predicate<T> match) where T : Proto
+        {
+            var arr = set != null ? set.dataArray : null;
+            if (arr == null) return null;
+            for (int i = 0; i < arr.Length; i++)
+            {
+                if (arr[i] != null && match(arr[i])) return arr[i];
+            }
+            return null;
+        }
+
         /// <summary>
         /// Draws the icon on the item found in LDB if it has none; does nothing when the item isn't
         /// found.

@@ -55,7 +55,7 @@ namespace EnergyHub.Nebula
             {
                 using (var bw = new BinaryWriter(ms))
                 {
-                    HubManager.CollectStates(bw);
+                    bw.Write(HubManager.BuildSnapshot(-1) ?? new byte[0]);
                 }
                 data = ms.ToArray();
             }
@@ -86,7 +86,7 @@ namespace EnergyHub.Nebula
                 using (var ms = new MemoryStream(packet.Data))
                 using (var br = new BinaryReader(ms))
                 {
-                    HubManager.ApplyStates(br);
+                    HubManager.ApplyStates(br, true, true);
                 }
             }
             catch (Exception ex)

@@ -1,0 +1,54 @@
+// Starts the plug-in as the host does and runs a few frames of a small world.
+// Arguments: [frames] [sender mode] [receiver mode]   (modes: 0 idle, 1 send, 2 receive, 4 battery)
+using System;
+using System.IO;
+using EnergyHub;
+using UnityEngine;
+
+int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
+int senderMode = args.Length > 1 ? int.Parse(args[1]) : (int)HubMode.Send;
+int receiverMode = args.Length > 2 ? int.Parse(args[2]) : (int)HubMode.Receive;
+
+Host.LoadGameTables();
+Host.LoadPlugin(Path.Combine(Path.GetTempPath(), "energyhub-example", "config"));
+Host.EndPreload();
+Console.WriteLine($"hub item: {LDB.items.Select(Host.HubItemId)?.name}, recipe: {LDB.recipes.dataArray[^1].name}, model: {LDB.items.Select(Host.HubItemId)?.ModelIndex}, techs: {LDB.techs.dataArray.Length}");
+
+var planets = Host.OpenSave(2, generation: 2_000_000_000, demand: 500_000_000);
+planets[1].factory.powerSystem.netPool[1].generation = 0;
+planets[1].factory.powerSystem.netPool[1].demand = 300_000_000;
+int sender = Host.BuildHub(planets[0], new Vector3(0, 200, 0));
+int receiver = Host.BuildHub(planets[1], new Vector3(0, 200, 0));
+Host.Stock(planets[0], sender, 1210, 1000);
+Host.Stock(planets[0], sender, 1209, 1000);
+Host.Stock(planets[0], sender, 6004, 1000);
+
+// The player visits both planets, so the plug-in finds their hubs, then sets the modes and
+// links the receiver to the sender, as the hub window does.
+GameMain.localPlanet = planets[1];
+Host.Frame();
+GameMain.localPlanet = planets[0];
+Host.Frame();
+var send = HubManager.Get(planets[0].id, sender);
+var recv = HubManager.Get(planets[1].id, receiver);
+send.mode = senderMode;
+recv.mode = receiverMode;
+Console.WriteLine("link: " + HubManager.Connect(recv, planets[0].id, sender));
+
+long Pool(PlanetData p, int eid) => p.factory.powerSystem.excPool[p.factory.entityPool[eid].powerExcId].currPoolEnergy;
+int Count(PlanetData p, int eid, int item) => HubManager.CountItem(p.factory, p.factory.entityPool[eid].storageId, item);
+long fed = 0;
+for (int i = 0; i < frames; i++)
+{
+    Host.Frame();
+    fed += planets[1].factory.powerSystem.netPool[1].energyServed;
+}
+
+Console.WriteLine($"frames: {frames}; the receiver's grid (no generators) was fed {fed / 1e9:0.00} GJ");
+foreach (var (p, eid) in new[] { (planets[0], sender), (planets[1], receiver) })
+{
+    var h = HubManager.Get(p.id, eid);
+    Console.WriteLine($"hub #{eid} on planet {p.id} (star {p.star.id}): mode {(HubMode)h.mode}, level {h.level}, pool {Pool(p, eid) / 1e9:0.00} GJ, "
+        + $"sent {h.totalSent / 1e9:0.00} GJ, received {h.totalReceived / 1e9:0.00} GJ, pending {HubManager.GetPending(p.id, eid) / 1e9:0.00} GJ, "
+        + $"warpers {Count(p, eid, 1210)}, lenses {Count(p, eid, 1209)}, matrices {Count(p, eid, 6004)}");
+}
