@@ -48,26 +48,28 @@ public static class Host
     public static void EndPreload() => new VFPreload().LoadAll();
 
     /// <summary>A save opens: one planet per star, each with a factory and a power network.</summary>
-    public static PlanetData[] OpenSave(int stars, long generation, long demand)
+    public static PlanetData[] OpenSave(int stars, long generation, long demand, int planetsPerStar = 1)
     {
+        crecheng.DSPModSave.DSPModSave.IntoOtherSave();
         GameMain.data = new GameData();
         GameMain.history = new GameHistoryData();
         GameMain.mainPlayer = new Player();
-        var planets = new PlanetData[stars];
+        var planets = new PlanetData[stars * planetsPerStar];
         GameMain.data.galaxy.stars = new StarData[stars];
-        GameMain.data.factories = new PlanetFactory[stars];
         for (int s = 0; s < stars; s++)
         {
-            var star = new StarData { id = s + 1, index = s, displayName = "Star " + (s + 1) };
-            var planet = new PlanetData { id = (s + 1) * 100 + 1, star = star, displayName = "Planet " + (s + 1), gameObject = new GameObject("Planet " + (s + 1)) };
-            planet.factory = new PlanetFactory(planet);
-            planet.factory.powerSystem.netPool = new[] { null, new PowerNetwork { id = 1, generation = generation, demand = demand } };
-            star.planets = new[] { planet };
+            var star = new StarData { id = s + 1, index = s, displayName = "Star " + (s + 1), planets = new PlanetData[planetsPerStar] };
+            for (int k = 0; k < planetsPerStar; k++)
+            {
+                var planet = new PlanetData { id = (s + 1) * 100 + k + 1, star = star, displayName = $"Planet {s + 1}-{k + 1}", gameObject = new GameObject("Planet") };
+                planet.factory = new PlanetFactory(planet);
+                planet.factory.powerSystem.netPool = new[] { null, new PowerNetwork { id = 1, generation = generation, demand = demand } };
+                star.planets[k] = planets[s * planetsPerStar + k] = planet;
+            }
             GameMain.data.galaxy.stars[s] = star;
-            GameMain.data.factories[s] = planet.factory;
-            planets[s] = planet;
         }
-        GameMain.data.factoryCount = stars;
+        GameMain.data.factories = System.Array.ConvertAll(planets, p => p.factory);
+        GameMain.data.factoryCount = planets.Length;
         GameMain.localPlanet = planets[0];
         return planets;
     }
