@@ -2,6 +2,7 @@
 // Arguments: [frames] [sender mode] [receiver mode]   (modes: 0 idle, 1 send, 2 receive, 4 battery)
 using System;
 using System.IO;
+using System.Linq;
 using EnergyHub;
 using UnityEngine;
 
@@ -52,3 +53,14 @@ foreach (var (p, eid) in new[] { (planets[0], sender), (planets[1], receiver) })
         + $"sent {h.totalSent / 1e9:0.00} GJ, received {h.totalReceived / 1e9:0.00} GJ, pending {HubManager.GetPending(p.id, eid) / 1e9:0.00} GJ, "
         + $"warpers {Count(p, eid, 1210)}, lenses {Count(p, eid, 1209)}, matrices {Count(p, eid, 6004)}");
 }
+
+// Save, switch away (the hubs are cleared), and load the save back, as the mod-save library does.
+string save = Path.Combine(Path.GetTempPath(), "energyhub-example", "save.moddsv");
+crecheng.DSPModSave.DSPModSave.Save(save);
+crecheng.DSPModSave.DSPModSave.IntoOtherSave();
+Console.WriteLine($"after switching saves: {HubManager.KnownPlanets.Count()} planets with hubs");
+crecheng.DSPModSave.DSPModSave.Load(save);
+foreach (var p in planets)
+    foreach (var h in HubManager.GetPlanet(p.id).Values)
+        Console.WriteLine($"loaded hub #{h.entityId} on planet {p.id}: mode {(HubMode)h.mode}, level {h.level}, peer #{h.peerEntityId}@{h.peerPlanetId}, "
+            + $"sent {h.totalSent / 1e9:0.00} GJ, received {h.totalReceived / 1e9:0.00} GJ, pending {HubManager.GetPending(p.id, h.entityId) / 1e9:0.00} GJ");

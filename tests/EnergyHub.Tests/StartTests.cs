@@ -10,7 +10,7 @@ public class StartTests
     public void AwakeRunsEveryStepAndAppliesEveryPatch()
     {
         Started.Once();
-        Assert.DoesNotContain(Started.Log, e => e.Level <= LogLevel.Warning);
+        Assert.DoesNotContain(Started.AtStart, e => e.Level <= LogLevel.Warning);
         // The configured 1.5 is clamped to 1.
         Assert.Equal(1f, C.NoItemRate);
         var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();

@@ -9,6 +9,8 @@ using Xunit;
 static class Started
 {
     public static readonly List<LogEventArgs> Log = new List<LogEventArgs>();
+    /// <summary>What was logged from Awake to the end of the game's preload.</summary>
+    public static LogEventArgs[] AtStart;
 
     class Capture : ILogListener
     {
@@ -26,5 +28,6 @@ static class Started
         File.WriteAllText(Path.Combine(dir, "com.energyhub.dsp.cfg"), "[传输]\nNoItemRate = 1.5\n");
         Host.LoadPlugin(dir);
         Host.EndPreload();
+        lock (Log) AtStart = Log.ToArray();
     }
 }
