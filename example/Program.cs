@@ -13,7 +13,10 @@ int receiverMode = args.Length > 2 ? int.Parse(args[2]) : (int)HubMode.Receive;
 Host.LoadGameTables();
 Host.LoadPlugin(Path.Combine(Path.GetTempPath(), "energyhub-example", "config"));
 Host.EndPreload();
-Console.WriteLine($"hub item: {LDB.items.Select(Host.HubItemId)?.name}, recipe: {LDB.recipes.dataArray[^1].name}, model: {LDB.items.Select(Host.HubItemId)?.ModelIndex}, techs: {LDB.techs.dataArray.Length}");
+var hubItem = LDB.items.Select(Host.HubItemId);
+Console.WriteLine($"hub item #{hubItem.ID} \"{hubItem.name}\", model #{hubItem.ModelIndex} (prefab {(LDB.models.modelArray[hubItem.ModelIndex]?.prefabDesc != null ? "ok" : "missing")}), build slot {hubItem.BuildIndex}");
+foreach (var r in LDB.recipes.dataArray) if (Array.IndexOf(r.Results, Host.HubItemId) >= 0) Console.WriteLine($"recipe #{r.ID} \"{r.name}\": items {string.Join(",", r.Items)} x {string.Join(",", r.ItemCounts)}");
+foreach (var t in LDB.techs.dataArray) Console.WriteLine($"tech #{t.ID} \"{t.name}\" page {t.page}, levels {t.MaxLevel}");
 
 var planets = Host.OpenSave(2, generation: 2_000_000_000, demand: 500_000_000);
 planets[1].factory.powerSystem.netPool[1].generation = 0;
@@ -53,6 +56,12 @@ foreach (var (p, eid) in new[] { (planets[0], sender), (planets[1], receiver) })
         + $"sent {h.totalSent / 1e9:0.00} GJ, received {h.totalReceived / 1e9:0.00} GJ, pending {HubManager.GetPending(p.id, eid) / 1e9:0.00} GJ, "
         + $"warpers {Count(p, eid, 1210)}, lenses {Count(p, eid, 1209)}, matrices {Count(p, eid, 6004)}");
 }
+
+// The player researches the upgrade to level 4: every hub follows.
+var poolTech = LDB.techs.dataArray.First(t => t.Name == "EnergyHub.PoolTech.Name");
+GameMain.history.techStates[poolTech.ID] = new TechState(false, 4, poolTech.MaxLevel, 0, poolTech.GetHashNeeded(4), 1);
+for (int i = 0; i < 40; i++) Host.Frame();
+Console.WriteLine($"after researching level 4: sender level {send.level}, receiver level {recv.level}, sender pool cap {planets[0].factory.powerSystem.excPool[1].maxPoolEnergy / 1e9:0} GJ");
 
 // Save, switch away (the hubs are cleared), and load the save back, as the mod-save library does.
 string save = Path.Combine(Path.GetTempPath(), "energyhub-example", "save.moddsv");
