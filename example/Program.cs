@@ -57,6 +57,10 @@ foreach (var (p, eid) in new[] { (planets[0], sender), (planets[1], receiver) })
         + $"warpers {Count(p, eid, 1210)}, lenses {Count(p, eid, 1209)}, matrices {Count(p, eid, 6004)}");
 }
 
+var fxRoot = planets[0].gameObject.transform;
+for (int i = 0; i < fxRoot.childCount; i++)
+    Console.WriteLine($"effect object on planet {planets[0].id}: {fxRoot.GetChild(i).gameObject.name} at {fxRoot.GetChild(i).localPosition}, {fxRoot.GetChild(i).childCount} parts");
+
 // The player researches the upgrade to level 4: every hub follows.
 var poolTech = LDB.techs.dataArray.First(t => t.Name == "EnergyHub.PoolTech.Name");
 GameMain.history.techStates[poolTech.ID] = new TechState(false, 4, poolTech.MaxLevel, 0, poolTech.GetHashNeeded(4), 1);
