@@ -1,6 +1,7 @@
 // The host's part, from the stand-ins in stubs/: the game's tables, BepInEx loading the plug-in,
 // the game's preload, an open save with a small galaxy, hubs built on its planets, and frames.
 using System.IO;
+using System.Linq;
 using BepInEx;
 using EnergyHub;
 using UnityEngine;
@@ -99,7 +100,7 @@ public static class Host
         f.factoryStorage.storagePool[f.entityPool[eid].storageId].AddItem(itemId, count, 0, out _);
     }
 
-    /// <summary>One frame: the game's power ticks on every loaded planet, then the plug-in's Update.</summary>
+    /// <summary>One frame: the game's power ticks on every loaded planet, then every Update (the plug-in's first).</summary>
     public static void Frame()
     {
         Time.frameCount++;
@@ -107,6 +108,15 @@ public static class Host
         foreach (var f in GameMain.data?.factories ?? new PlanetFactory[0])
             if (f != null && f.planet.factory == f) f.powerSystem.GameTick(Time.frameCount, true);
         Ui._OnUpdate();
-        Plugin.SendMessage("Update");
+        MonoBehaviour.UpdateAll();
+    }
+
+    /// <summary>The player clicks the active button of that name in the overlay UI.</summary>
+    public static bool Click(string name)
+    {
+        var button = Ui.overlayCanvas.GetComponentsInChildren<UnityEngine.UI.Button>()
+            .FirstOrDefault(b => b.gameObject.name == name && b.gameObject.activeInHierarchy);
+        button?.onClick.Invoke();
+        return button != null;
     }
 }

@@ -1,5 +1,6 @@
 // Starts the plug-in as the host does and runs a few frames of a small world.
-// Arguments: [frames] [sender mode] [receiver mode]   (modes: 0 idle, 1 send, 2 receive, 4 battery)
+// Arguments: [frames] [sender mode] [receiver mode]   (modes: 0 idle, 1 send, 2 receive, 4 battery;
+// the window has no button for 3, store)
 using System;
 using System.IO;
 using System.Linq;
@@ -27,17 +28,24 @@ Host.Stock(planets[0], sender, 1210, 1000);
 Host.Stock(planets[0], sender, 1209, 1000);
 Host.Stock(planets[0], sender, 6004, 1000);
 
-// The player visits both planets, so the plug-in finds their hubs, then sets the modes and
-// links the receiver to the sender, as the hub window does.
-GameMain.localPlanet = planets[1];
-Host.Frame();
+// The player inspects each hub and sets it through the hub window: the sender on the first
+// planet, then the receiver on the other star, linked to the sender.
+string[] modeButtons = { "mIdle", "mSend", "mRecv", "mIdle", "mBat" };
 GameMain.localPlanet = planets[0];
 Host.Frame();
+Host.Ui.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, sender);
+Host.Click(modeButtons[senderMode]);
+GameMain.localPlanet = planets[1];
+Host.Frame();
+Host.Ui.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, receiver);
+Host.Click(modeButtons[receiverMode]);
+for (int i = 0; i < 20; i++) Host.Frame();
+Console.WriteLine("link clicked: " + Host.Click("link"));
+Host.Ui.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, 0);
+GameMain.localPlanet = planets[0];
 var send = HubManager.Get(planets[0].id, sender);
 var recv = HubManager.Get(planets[1].id, receiver);
-send.mode = senderMode;
-recv.mode = receiverMode;
-Console.WriteLine("link: " + HubManager.Connect(recv, planets[0].id, sender));
+Console.WriteLine($"window set: sender {(HubMode)send.mode}, receiver {(HubMode)recv.mode} linked to #{recv.peerEntityId}@{recv.peerPlanetId}");
 
 long Pool(PlanetData p, int eid) => p.factory.powerSystem.excPool[p.factory.entityPool[eid].powerExcId].currPoolEnergy;
 int Count(PlanetData p, int eid, int item) => HubManager.CountItem(p.factory, p.factory.entityPool[eid].storageId, item);

@@ -228,6 +228,17 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        static readonly List<MonoBehaviour> _live = new List<MonoBehaviour>();
+        public MonoBehaviour() { _live.Add(this); }
+
+        /// <summary>The engine's frame: Update on each enabled behaviour whose object is active.</summary>
+        public static void UpdateAll()
+        {
+            _live.RemoveAll(b => b.destroyed || b.gameObject == null);
+            foreach (var b in _live.ToArray())
+                if (b.enabled && b.gameObject.activeInHierarchy) b.SendMessage("Update");
+        }
+
         /// <summary>Runs a message method (Awake, Update …) the way the engine does, by name.</summary>
         public void SendMessage(string methodName)
         {
