@@ -25,7 +25,6 @@ public class ProtoSet<T> where T : Proto
     public T[] dataArray = new T[0];
     readonly Dictionary<int, T> _byId = new Dictionary<int, T>();
     public T Select(int id) => _byId.TryGetValue(id, out var p) ? p : null;
-    public bool Exist(int id) => _byId.ContainsKey(id);
     public virtual void OnAfterDeserialize()
     {
         _byId.Clear();
@@ -272,7 +271,6 @@ public class GalaxyData
         foreach (var s in stars) foreach (var p in s.planets) if (p.id == planetId) return p;
         return null;
     }
-    public StarData StarById(int starId) { foreach (var s in stars) if (s.id == starId) return s; return null; }
 }
 
 public class GameData

@@ -9,7 +9,6 @@ namespace UnityEngine.Events
     {
         readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 }
@@ -23,7 +22,6 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -32,11 +30,9 @@ namespace UnityEngine.UI
         public string text = "";
         public Font font;
         public int fontSize = 14;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
-        public bool supportRichText = true;
     }
 
     public class Image : Graphic

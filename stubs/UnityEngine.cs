@@ -34,8 +34,6 @@ namespace UnityEngine
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -100,7 +98,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
-        public static Color clear => new Color(0, 0, 0, 0);
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -125,15 +122,11 @@ namespace UnityEngine
         public static int Abs(int f) => Math.Abs(f);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Math.Sign(t - c) * d;
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
     }
@@ -170,18 +163,15 @@ namespace UnityEngine
 
     public enum Space { World, Self }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Object
     {
         public string name;
-        public HideFlags hideFlags;
         internal bool destroyed;
         public static void Destroy(Object obj)
         {
@@ -351,8 +341,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length && i < _pixels.Length; i++) _pixels[i] = colors[i]; }
-        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -393,7 +381,6 @@ namespace UnityEngine
         public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) => _props["#" + k] = true;
         public void DisableKeyword(string k) => _props.Remove("#" + k);
-        public void SetInt(string n, int v) => _props[n] = (float)v;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
         public string[] GetTexturePropertyNames() { var l = new List<string>(); foreach (var kv in _props) if (kv.Value is Texture) l.Add(kv.Key); return l.ToArray(); }
         public void SetOverrideTag(string tag, string val) => _props["@" + tag] = val;
@@ -437,7 +424,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public Material sharedMaterial, material;
+        public Material sharedMaterial;
         public Material[] sharedMaterials = new Material[0];
         public bool enabled = true;
         public Rendering.ShadowCastingMode shadowCastingMode;
