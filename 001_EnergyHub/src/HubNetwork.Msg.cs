@@ -180,8 +180,7 @@ namespace EnergyHub
         /// <summary>
         /// On the host, a client update (any Kind but 0) is applied as non-host data and then
         /// relayed, while a snapshot reaching the host is ignored. On a client, every packet is
-        /// applied as host data with control left at its default of true, so Kind 2 only changes
-        /// anything on the host.
+        /// applied as host data with the same control flag, so Kind 2 changes no control there.
         /// </summary>
         public override void ProcessPacket(HubStatePacket packet, INebulaConnection conn)
         {
@@ -199,7 +198,7 @@ namespace EnergyHub
                 return;
             }
             if (host && snapshot) { return; }
-            MP.Dispatch(packet.Data, true, snapshot);
+            MP.Dispatch(packet.Data, true, snapshot, control);
         }
     }
 
