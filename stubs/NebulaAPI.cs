@@ -109,9 +109,8 @@ namespace NebulaAPI
 
         public void ProcessIncoming()
         {
-            while (true)
+            while (_inbox.Count > 0)
             {
-                if (_inbox.Count == 0) return;
                 using (var r = new BinaryReader(new MemoryStream(_inbox.Dequeue())))
                 {
                     string name = r.ReadString();

@@ -25,7 +25,7 @@ public class MultiplayerTests
 
         public string Do(string command)
         {
-            foreach (var packet in _arriving.ToArray()) Send(packet);
+            foreach (var packet in _arriving) Send(packet);
             _arriving.Clear();
             return Send(command);
         }

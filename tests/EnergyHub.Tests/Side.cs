@@ -15,6 +15,8 @@ public static class Side
     static PlanetData _planet;
     static int _hub;
 
+    static int Mode() => HubManager.Get(_planet.id, _hub)?.mode ?? -1;
+
     public static void Main(string[] args)
     {
         Logger.Listeners.Clear();
@@ -40,10 +42,10 @@ public static class Side
                 case "frames": for (int i = int.Parse(word[1]); i > 0; i--) Host.Frame(); break;
                 case "click":
                     UIRoot.instance.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, _hub);
-                    answer = Host.Click(word[1]) + " " + HubManager.Get(_planet.id, _hub)?.mode;
+                    answer = Host.Click(word[1]) + " " + Mode();
                     UIRoot.instance.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, 0);
                     break;
-                case "mode": answer = HubManager.Get(_planet.id, _hub)?.mode ?? -1; break;
+                case "mode": answer = Mode(); break;
                 case "authoritative": answer = MP.Authoritative; break;
                 case "loading": NebulaModAPI.RaisePlanetLoadRequest(int.Parse(word[1])); break;
                 case "loaded": NebulaModAPI.RaisePlanetLoadFinished(int.Parse(word[1])); break;
