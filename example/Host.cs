@@ -32,9 +32,26 @@ public static class Host
         UIRoot.instance = Ui;
         Ui.overlayCanvas = new GameObject("Overlay Canvas").AddComponent<Canvas>();
         Ui.uiGame = new GameObject("Game UI").AddComponent<UIGame>();
-        Ui.uiGame.exchangerWindow = new GameObject("Exchanger Window", typeof(RectTransform)).AddComponent<UIPowerExchangerWindow>();
+        var exchWindow = Ui.uiGame.exchangerWindow = new GameObject("Exchanger Window", typeof(RectTransform)).AddComponent<UIPowerExchangerWindow>();
+        // The parts of the game's exchanger window that the hub window takes its look from (blank sprites).
+        var panel = exchWindow.gameObject.AddComponent<UnityEngine.UI.Image>();
+        panel.rectTransform.sizeDelta = new Vector2(600, 500);
+        (panel.sprite, panel.color) = (BlankSprite("ui-panel"), new Color(0.05f, 0.08f, 0.11f, 0.96f));
+        var close = new GameObject("close-btn", typeof(RectTransform), typeof(UIButton), typeof(UnityEngine.UI.Image));
+        ((RectTransform)close.transform).sizeDelta = new Vector2(30, 30);
+        close.GetComponent<UnityEngine.UI.Image>().sprite = BlankSprite("ui-close");
+        close.transform.SetParent(exchWindow.transform);
+        new GameObject("x", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(close.transform);
+        close.transform.GetChild(0).GetComponent<UnityEngine.UI.Image>().sprite = BlankSprite("ui-close-x");
         Ui.uiGame.inventoryWindow = new GameObject("Inventory").AddComponent<ManualBehaviour>();
         Ui.uiGame.techTree = new GameObject("Tech Tree").AddComponent<ManualBehaviour>();
+    }
+
+    static Sprite BlankSprite(string name)
+    {
+        var sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        sprite.name = name;
+        return sprite;
     }
 
     /// <summary>BepInEx loads the plug-in: a GameObject with Plugin added, so Awake runs.</summary>

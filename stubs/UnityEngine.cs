@@ -181,17 +181,33 @@ namespace UnityEngine
             else if (obj is Component c && c.gameObject != null) c.gameObject.components.Remove(c);
         }
         public static void DontDestroyOnLoad(Object target) { }
-        public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
+        /// <summary>As the engine does: a GameObject is copied with its transform's type and values, each
+        /// component's field values (references into the copied hierarchy point at the copy), and its children.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            if (original is GameObject go)
-            {
-                var copy = new GameObject(go.name);
-                foreach (var c in go.components) if (!(c is Transform)) copy.AddComponent(c.GetType());
-                copy.transform.SetParent(parent, instantiateInWorldSpace);
-                return copy as T;
-            }
-            return Instantiate(original);
+            if (!(original is GameObject go)) return (T)original.MemberwiseClone();
+            var map = new Dictionary<Object, Object>();
+            var copy = CopyTree(go, map);
+            foreach (var kv in map)
+                for (var t = kv.Key.GetType(); kv.Key is Component && t != typeof(Component); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!f.IsInitOnly && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                        {
+                            object v = f.GetValue(kv.Key);
+                            f.SetValue(kv.Value, v is Object o && map.TryGetValue(o, out var mapped) ? mapped : v);
+                        }
+            copy.transform.SetParent(parent, instantiateInWorldSpace);
+            return copy as T;
+        }
+        static GameObject CopyTree(GameObject go, Dictionary<Object, Object> map)
+        {
+            var copy = new GameObject(go.name, go.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]) { layer = go.layer };
+            copy.SetActive(go.activeSelf);
+            map[go.transform] = copy.transform;
+            foreach (var c in go.components) if (!(c is Transform)) map[c] = copy.AddComponent(c.GetType());
+            for (int i = 0; i < go.transform.childCount; i++) CopyTree(go.transform.GetChild(i).gameObject, map).transform.SetParent(copy.transform);
+            return copy;
         }
         public static bool operator ==(Object a, Object b)
         {

@@ -37,6 +37,8 @@ public class WindowTests
         ui.OnPlayerInspecteeChange(EObjectType.Entity, r);
         Assert.True(HubWindow.IsOpen);
         Assert.False(ui.exchangerWindow.active);
+        // It takes the game's window look: its panel sprite, and a clone of its close button.
+        Assert.Same(ui.exchangerWindow.GetComponent<Image>().sprite, Find(Window, "bg").GetComponent<Image>().sprite);
 
         Click("mRecv");
         var recv = HubManager.Get(planets[1].id, r);
@@ -55,6 +57,9 @@ public class WindowTests
         Input.KeysDown.Add(KeyCode.Escape);
         Frames(1);
         Input.KeysDown.Clear();
+        Assert.False(HubWindow.IsOpen);
+        ui.OnPlayerInspecteeChange(EObjectType.Entity, r);
+        Find(Window, "close-btn").GetComponent<UIButton>().Click();
         Assert.False(HubWindow.IsOpen);
     }
 
