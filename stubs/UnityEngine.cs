@@ -204,6 +204,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(go.name, go.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]) { layer = go.layer };
             copy.SetActive(go.activeSelf);
+            map[go] = copy;
             map[go.transform] = copy.transform;
             foreach (var c in go.components) if (!(c is Transform)) map[c] = copy.AddComponent(c.GetType());
             for (int i = 0; i < go.transform.childCount; i++) CopyTree(go.transform.GetChild(i).gameObject, map).transform.SetParent(copy.transform);
