@@ -69,7 +69,7 @@ namespace EnergyHub.Nebula
     /// <summary>主机 → 客户端：枢纽状态快照。</summary>
     public class HubStatePacket
     {
-        public byte[] Data;
+        public byte[] Data { get; set; }
     }
 
     [RegisterPacketProcessor]
