@@ -422,10 +422,10 @@ public class StorageComponent
     public void NotifyStorageChange() => onStorageChange?.Invoke();
     static int StackOf(int itemId) => LDB.items.Select(itemId)?.StackSize ?? 1000;
 
-    /// <summary>Adds up to count items into matching then empty grids; returns how many went in.</summary>
+    /// <summary>Adds up to count items into matching then empty grids, with their share of inc; returns how many went in.</summary>
     public int AddItem(int itemId, int count, int inc, out int remainInc, bool useBan = false)
     {
-        int left = count, stack = StackOf(itemId);
+        int left = count, stack = StackOf(itemId), incLeft = inc;
         for (int pass = 0; pass < 2 && left > 0; pass++)
             for (int i = 0; i < size && left > 0; i++)
             {
@@ -433,11 +433,11 @@ public class StorageComponent
                 if (pass == 0 ? g.itemId != itemId : g.itemId != 0 || g.filter != 0 && g.filter != itemId) continue;
                 int room = stack - g.count;
                 if (room <= 0) continue;
-                int n = Math.Min(room, left);
-                g.itemId = itemId; g.stackSize = stack; g.count += n; left -= n;
+                int n = Math.Min(room, left), gi = (int)((long)incLeft * n / left);
+                g.itemId = itemId; g.stackSize = stack; g.count += n; g.inc += gi; incLeft -= gi; left -= n;
             }
         int added = count - left;
-        remainInc = count > 0 ? inc * left / count : 0;
+        remainInc = incLeft;
         if (added > 0) { changed = true; NotifyStorageChange(); }
         return added;
     }
@@ -453,8 +453,8 @@ public class StorageComponent
         {
             ref var g = ref grids[i];
             if (g.itemId != itemId) continue;
-            int n = Math.Min(g.count, left);
-            g.count -= n; left -= n;
+            int n = Math.Min(g.count, left), gi = (int)((long)g.inc * n / g.count);
+            g.count -= n; g.inc -= gi; inc += gi; left -= n;
             if (g.count == 0) { g.itemId = g.filter; }
         }
         if (left < count) { changed = true; NotifyStorageChange(); }

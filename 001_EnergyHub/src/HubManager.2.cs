@@ -229,13 +229,15 @@ namespace EnergyHub
                 else if (info.mode == (int)HubMode.Receive) info.senderCount = info.linked ? 1 : 0;
 
                 PowerExchangerComponent exc;
-                // TryGetExc returns a copy of the struct, so this assignment only changes the copy
-                // and is not written back to excPool.
+                // TryGetExc returns a copy of the struct, so the changed copy is written back to
+                // excPool.
                 if (TryGetExc(planetId, entityId, out exc))
                 {
                     // 客户端的池以主机为准，钳到 [0, 容量]
                     long v = Math.Min(pool, Math.Max(cap, 0L));
                     exc.currPoolEnergy = Math.Max(0L, v);
+                    PlanetFactory f = FactoryOf(planetId);
+                    f.powerSystem.excPool[f.entityPool[entityId].powerExcId] = exc;
                 }
             }
         }
@@ -264,10 +266,11 @@ namespace EnergyHub
                     HubInfo info = kv2.Value;
                     if (info == null) continue;
                     PowerExchangerComponent exc;
-                    // ApplyLevel gets a ref to a local copy from TryGetExc, so changes do not
-                    // reach the power system's pool.
+                    // ApplyLevel works on a local copy from TryGetExc, which is then written
+                    // back to the power system's pool.
                     if (!TryGetExc(kv.Key, kv2.Key, out exc)) continue;
                     ApplyLevel(info, ref exc);
+                    factory.powerSystem.excPool[factory.entityPool[kv2.Key].powerExcId] = exc;
                 }
             }
         }
@@ -720,7 +723,9 @@ namespace EnergyHub
             if (backed < maxBack)
             {
                 int rest = maxBack - backed;
-                backed += AddItem(factory, storageId, itemId, rest);
+                StorageComponent stg = GetStorage(factory, storageId);
+                int restInc;
+                if (stg != null) { backed += stg.AddItem(itemId, rest, 0, out restInc, false); stg.NotifyStorageChange(); }
             }
             if (backed > 0)
             {
@@ -1090,9 +1095,9 @@ namespace EnergyHub
                 {
                     SendTarget t = _sendBuf[i];
                     if (t.room <= 0) continue;
-                    // Shares are in proportion to weight. Example: rest 100, weights 3 and 1 gives
+                    // Shares are in proportion to weight. Example: left 100, weights 3 and 1 gives
                     // 75 and 25. Any nonzero share is at least 1.
-                    long share = (long)((double)rest * t.weight / weightSum);
+                    long share = (long)((double)left * t.weight / weightSum);
                     if (share <= 0) share = 1;
                     if (share > t.room) share = t.room;
                     if (share > rest) share = rest;
@@ -1325,7 +1330,7 @@ namespace EnergyHub
                     {
                         // Any part of a stack the slot could not hold is put back at the belt
                         // head. If that fails, the leftover is lost and a warning is logged.
-                        if (!cargo.TryInsertItemAtHead(beltId, itemId, (byte)(stack - added), inc))
+                        if (!cargo.TryInsertItemAtHead(beltId, itemId, (byte)(stack - added), (byte)addInc))
                         {
                             Plugin.Log.LogWarning("卡槽已满，传送带上的 " + Items.Name(itemId)
                                 + " 无法退回（丢弃 " + (stack - added) + " 个）");
@@ -1576,7 +1581,7 @@ namespace EnergyHub
             if (added < taken)
             {
                 int inc2;
-                player.package.AddItem(itemId, taken - added, inc - restInc, out inc2, false);
+                player.package.AddItem(itemId, taken - added, restInc, out inc2, false);
             }
             stg.NotifyStorageChange();
             return added;
@@ -1593,13 +1598,13 @@ namespace EnergyHub
                 {
                     int c;
                     // Takes one at a time so it can stop as soon as the bag is full. A unit the
-                    // bag rejects has already left the slot.
+                    // bag rejects goes back to the slot.
                     int t = stg.TakeItem(itemId, 1, out c);
                     if (t <= 0) break;
                     int inc;
                     int added = player.package.AddItem(itemId, t, c, out inc, false);
                     n += added;
-                    if (added < t) break;      // 背包放不下了
+                    if (added < t) { stg.AddItem(itemId, t - added, inc, out c, false); break; }      // 背包放不下了
                 }
                 if (n > 0) stg.NotifyStorageChange();
                 return n;

@@ -1558,7 +1558,7 @@ namespace EnergyHub
                 {
                     var tgt = _sendBuf[k];
                     if (tgt.room <= 0) continue;
-                    long share = (long)((double)budget * (double)tgt.weight / weightSum);
+                    long share = (long)((double)remaining * (double)tgt.weight / weightSum);
                     if (share <= 0) share = 1;
                     if (share > tgt.room) share = tgt.room;
                     if (share > budget) share = budget;
@@ -1870,7 +1870,7 @@ namespace EnergyHub
                     catch { break; }
                     if (picked != itemId) break;
 
-                    int added = stg.AddItem(itemId, stack, inc, out _, false);
+                    int added = stg.AddItem(itemId, stack, inc, out int leftInc, false);
                     int left = stack - added;
                     if (added > 0)
                     {
@@ -1879,7 +1879,7 @@ namespace EnergyHub
                     }
                     if (left > 0)
                     {
-                        if (traffic.TryInsertItemAtHead(beltId, itemId, (byte)left, inc)) break;
+                        if (traffic.TryInsertItemAtHead(beltId, itemId, (byte)left, (byte)leftInc)) break;
                         Plugin.Log.LogWarning("卡槽已满，传送带上的 " + Items.Name(itemId) + " 无法退回（丢弃 " + left + " 个）");
                         break;
                     }
@@ -2154,7 +2154,7 @@ namespace EnergyHub
             if (taken <= 0) return 0;
             int added = stg.AddItem(itemId, taken, inc, out int remainInc, false);
             if (added < taken)
-                player.package.AddItem(itemId, taken - added, inc - remainInc, out _, false);
+                player.package.AddItem(itemId, taken - added, remainInc, out _, false);
             stg.NotifyStorageChange();
             return added;
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using EnergyHub;
 using UnityEngine;
 using Xunit;
@@ -53,6 +54,22 @@ public class EnergyTransferTests
         Assert.True(Count(planets[0], send, Matrix) < 100);
         Assert.Equal(100, Count(planets[0], send, Warper));
         Assert.Equal(100, Count(planets[0], send, Lens));
+    }
+
+    [Fact]
+    public void TwoReceiversOfEqualDemandShareTheSendersEnergyEvenly()
+    {
+        var (planets, send, recv) = Linked(1, 3, Matrix, 1000);
+        planets[1].factory.powerSystem.netPool[1].generation = 0;
+        int r2 = Host.BuildHub(planets[1], new Vector3(0, 200, 0));
+        GameMain.localPlanet = planets[1]; Host.Frame();
+        GameMain.localPlanet = planets[0];
+        var recv2 = HubManager.Get(planets[1].id, r2);
+        recv2.mode = (int)HubMode.Receive;
+        Assert.True(HubManager.Connect(recv2, planets[0].id, send.entityId));
+        Frames(300);
+        Assert.True(recv.totalReceived > 0);
+        Assert.InRange((double)recv2.totalReceived / recv.totalReceived, 0.9, 1.1);
     }
 
     [Fact]
@@ -163,5 +180,24 @@ public class EnergyTransferTests
         Assert.Equal(0, Count(planets[0], send, Lens));
         Assert.Equal(3, Count(planets[0], send, 2206));
         Assert.Equal(0, f.powerSystem.excPool[f.entityPool[send.entityId].powerExcId].fullCount);
+    }
+
+    [Fact]
+    public void WhatASlotCannotHoldKeepsItsOwnProliferatorPoints()
+    {
+        var (planets, send, _) = Linked(2, 1, Warper, 83_000 - 2, Matrix, 995);
+        var f = planets[0].factory;
+        int stg = f.entityPool[send.entityId].storageId;
+        f.powerSystem.excPool[f.entityPool[send.entityId].powerExcId].belt0 = 1;
+        f.cargoTraffic.beltPool = new[] { default, new BeltComponent { id = 1, segPathId = 1 } };
+        f.cargoTraffic.TryInsertItemAtHead(1, Warper, 4, 8);
+        Frames(2);
+        Assert.Equal((Warper, (byte)2, (byte)4), f.cargoTraffic.cargo[1].Single());
+
+        var bag = GameMain.mainPlayer.package;
+        bag.AddItem(Matrix, 20, 40, out _);
+        Assert.Equal(5, HubManager.AddItem(f, stg, Matrix, 20));
+        bag.TakeItem(Matrix, 15, out int inc);
+        Assert.Equal(30, inc);
     }
 }
