@@ -337,7 +337,7 @@ namespace EnergyHub
         /// </summary>
         private static void Prefix(UIGame __instance, EObjectType objType, int objId)
         {
-            _masked = false;
+            Recover();
             try
             {
                 if (objType != EObjectType.Entity || objId <= 0) { return; }

@@ -44,9 +44,9 @@ namespace EnergyHub
             }
             // The host is the authority, so it ignores incoming snapshots.
             if (host && snapshot) return;
-            // On a client, every packet is treated as coming from the host, and control is left at
-            // its default of true.
-            MP.Dispatch(packet.Data, fromHost: true, snapshot: snapshot);
+            // On a client, every packet is treated as coming from the host; a relayed kind 2 report
+            // is applied with control=false, as the host applied it.
+            MP.Dispatch(packet.Data, fromHost: true, snapshot: snapshot, control: control);
         }
     }
 

@@ -122,9 +122,8 @@ namespace EnergyHub {
         /// zeroing them briefly keeps it out of the way.
         /// </summary>
         static void Prefix(UIGame __instance, EObjectType objType, int objId) {
-            // Clears the previous mask; a mask left unrestored is handled earlier by Recover in
-            // Plugin.Update.
-            _masked = false;
+            // A previous mask left unrestored (the original threw) is put back before a new one.
+            Recover();
             try {
                 if (objType != EObjectType.Entity || objId <= 0) return;
                 var factory = LocalFactory;
