@@ -100,8 +100,8 @@ namespace EnergyHub
             if (unchecked(now - _lastScanTick) < RescanMs) return;
             _lastScanTick = now;
 
-            if (_genesis < 0) _genesis = Probe(GenesisGuid, GenesisAsm) ? 1 : 0;
-            if (_orbital < 0) _orbital = Probe(OrbitalGuid, OrbitalAsm) ? 1 : 0;
+            if (_genesis != 1) _genesis = Probe(GenesisGuid, GenesisAsm) ? 1 : 0;
+            if (_orbital != 1) _orbital = Probe(OrbitalGuid, OrbitalAsm) ? 1 : 0;
         }
 
         /// <summary>

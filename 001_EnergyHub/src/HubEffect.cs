@@ -289,6 +289,8 @@ namespace EnergyHub
             // Destroy is deferred by Unity until the end of the frame. The entry is removed right
             // away so a later Sync in the same frame builds a fresh instance.
             if (it != null && it.root != null) UnityEngine.Object.Destroy(it.root);
+            // The bolt mesh is this instance's own, so it goes with it.
+            if (it != null && it.boltMesh != null) UnityEngine.Object.Destroy(it.boltMesh);
         }
 
         /// <summary>

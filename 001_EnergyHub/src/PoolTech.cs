@@ -255,7 +255,7 @@ namespace EnergyHub
                 // again.
                 if (_lastCurLevel >= 0 && ts.curLevel > _lastCurLevel
                     && _wasResearching && !ts.unlocked
-                    && ts.curLevel < ts.maxLevel)
+                    && ts.curLevel <= ts.maxLevel)
                 {
                     gh.EnqueueTech(Proto.ID);
                     Plugin.Log.LogInfo(

@@ -158,9 +158,9 @@ namespace EnergyHub {
             }
             // 先用 10，再向两侧发散到 9、11、8、12……，避开其它物品占用的格子。
             int slot = -1;
-            for (int i = 0; i < 3*4; i++) {
-                // For i = 0..11 this yields 10, 9, 11, 8, 12, 7, 13, 6, 14, 5, 15, 4. The range
-                // check drops 13 to 15, so the tried slots are 10, 9, 11, 8, 12, 7, 6, 5, 4.
+            for (int i = 0; i < 18; i++) {
+                // For i = 0..17 this yields 10, 9, 11, 8, 12, 7, 13, 6, 14, 5, 15, 4, 16, 3, 17,
+                // 2, 18, 1. The range check drops 13 to 18, so every slot 1 to 12 is tried.
                 int s = 10 + (i % 2 == 0 ? i / 2 : -(i + 1) / 2);
                 if (s >= 1 && s <= 3*4 && !Occupied(page * 100 + s)) { slot = s; break; }
             }

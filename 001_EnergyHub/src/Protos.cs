@@ -242,11 +242,11 @@ namespace EnergyHub
             }
 
             int slot = -1;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < 18; i++)
             {
-                // Candidates fan out from slot 10: i = 0 to 5 give 10, 9, 11, 8, 12, 7; i = 6, 8
-                // and 10 give 13, 14 and 15, which the range check rejects; i = 7, 9 and 11 give
-                // 6, 5 and 4. Slots 1 to 3 are never tried.
+                // Candidates fan out from slot 10: i = 0 to 5 give 10, 9, 11, 8, 12, 7; even i
+                // from 6 give 13 to 18, which the range check rejects; odd i from 7 give 6, 5, 4,
+                // 3, 2 and 1, so all twelve slots are tried.
                 int candidate = 10 + (i % 2 == 0 ? i / 2 : -(i + 1) / 2);
                 // Occupied ignores item 8000, so a slot the tower itself already holds counts as
                 // free.
