@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using DSPModSave;                 // 存档 ======
+using crecheng.DSPModSave;                 // 存档 ======
 
 namespace EnergyHub
 {

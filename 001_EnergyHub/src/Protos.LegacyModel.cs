@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text;
 using BepInEx.Logging;
 using CommonAPI.Systems;
-using DSPModSave;
+using crecheng.DSPModSave;
 using HarmonyLib;
 using UnityEngine;
 using xiaoye97;
