@@ -317,7 +317,7 @@ namespace EnergyHub
             it.root = root;
             it.mode = (int)mode;
             // The random phase, about 2π, desynchronises pulses and orbit start angles between
-            // hubs. The value 57.29578 below converts it to degrees.
+            // hubs. Mathf.Rad2Deg below converts it to degrees.
             it.phase = UnityEngine.Random.value * 6.283f;
 
             it.glow = AddPart(root.transform, "glow", _discMesh, mat, new Vector3(0f, 0.12f, 0f), 1f);
@@ -337,7 +337,7 @@ namespace EnergyHub
                 Transform c = AddPart(root.transform, "laser-core", _coreMesh, _coreMatSend, new Vector3(0f, OrbY, 0f), 1f);
                 if (c != null) c.localScale = Vector3.one;
             }
-            it.orbAngle = it.phase * 57.29578f;
+            it.orbAngle = it.phase * Mathf.Rad2Deg;
             CreateOrbs(root.transform, it);
             // Every instance owns its own bolt mesh because it is rewritten per instance. The
             // other meshes are shared.

@@ -247,7 +247,7 @@ namespace EnergyHub
                 // 2π·k/4 + π/4 puts the four posts at 45°, 135°, 225° and 315°, between the axes.
                 // A radius of 2.42 places them inside the ring at y 29.55, whose radii span
                 // 2.16–2.54.
-                float ang = 6.2831855f * k / 4f + 0.7853982f;
+                float ang = Mathf.PI * 2f * k / 4f + Mathf.PI / 4f;
                 Vector3 off = new Vector3(Mathf.Cos(ang) * 2.42f, 0f, Mathf.Sin(ang) * 2.42f);
                 // The posts run from 27.58, just under the cup top at 27.7, up to the orb-centre
                 // ring at 29.55, so they overlap both ends and leave no visible gap.
@@ -351,14 +351,14 @@ namespace EnergyHub
 
         private static void PrismAt(Part p, float y0, float y1, float r0, float r1, int seg, float rotDeg, bool capBottom, bool capTop)
         {
-            float rot = rotDeg * 0.017453292f;
+            float rot = rotDeg * Mathf.Deg2Rad;
             // Max(0.0001) keeps a zero-height section from dividing by zero. The slope is the
             // radius change per unit height, for example (3.55 − 4.18) / 1.0 = −0.63.
             float slope = (r1 - r0) / Mathf.Max(0.0001f, y1 - y0);
             for (int k = 0; k < seg; k++)
             {
-                float a0 = rot + 6.2831855f * k / seg;
-                float a1 = rot + 6.2831855f * (k + 1) / seg;
+                float a0 = rot + Mathf.PI * 2f * k / seg;
+                float a1 = rot + Mathf.PI * 2f * (k + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -386,8 +386,8 @@ namespace EnergyHub
             Vector3 n = new Vector3(0f, sign, 0f);
             for (int k = 0; k < seg; k++)
             {
-                float a0 = rot + 6.2831855f * k / seg;
-                float a1 = rot + 6.2831855f * (k + 1) / seg;
+                float a0 = rot + Mathf.PI * 2f * k / seg;
+                float a1 = rot + Mathf.PI * 2f * (k + 1) / seg;
                 Vector3 v0 = new Vector3(Mathf.Cos(a0) * r, y, Mathf.Sin(a0) * r);
                 Vector3 v1 = new Vector3(Mathf.Cos(a1) * r, y, Mathf.Sin(a1) * r);
                 AddTri(p, center, v0, v1, n, n, n, n);
@@ -397,10 +397,10 @@ namespace EnergyHub
         /// <summary>沿六条棱线贴一根细支柱（略外扩，避免与棱台面重合闪烁）。</summary>
         private static void PrismStruts(Part p, float y0, float y1, float r0, float r1, float rotDeg)
         {
-            float rot = rotDeg * 0.017453292f;
+            float rot = rotDeg * Mathf.Deg2Rad;
             for (int k = 0; k < 6; k++)
             {
-                float ang = rot + 6.2831855f * k / 6f;
+                float ang = rot + Mathf.PI * 2f * k / 6f;
                 float c = Mathf.Cos(ang);
                 float s = Mathf.Sin(ang);
                 // A factor of 1.012 pushes each strut 1.2% outside the edge, for example radius
@@ -425,8 +425,8 @@ namespace EnergyHub
             {
                 // The half-step offset of π/seg turns the 4-sided tube by 45°, so a flat face, not
                 // an edge, lies along u.
-                float a0 = 6.2831855f * k / seg + 3.1415927f / seg;
-                float a1 = 6.2831855f * (k + 1) / seg + 3.1415927f / seg;
+                float a0 = Mathf.PI * 2f * k / seg + Mathf.PI / seg;
+                float a1 = Mathf.PI * 2f * (k + 1) / seg + Mathf.PI / seg;
                 Vector3 n0 = u * Mathf.Cos(a0) + w * Mathf.Sin(a0);
                 Vector3 n1 = u * Mathf.Cos(a1) + w * Mathf.Sin(a1);
                 AddQuad(p, a + n0 * r, b + n0 * r, b + n1 * r, a + n1 * r, n0, n0, n1, n1, (n0 + n1) * 0.5f);
@@ -443,12 +443,12 @@ namespace EnergyHub
             // The sockets span z from 3.7 to 4.85, or mirrored to the negative side. The inner end
             // lies inside the base, whose radius is 4.3, so the socket looks as if it comes out of
             // the hull.
-            float inner = 3.7000003f;
-            float outer = 4.8500004f;
+            float inner = C.BaseRadius - 0.6f;
+            float outer = C.BaseRadius + C.PortOut;
             float sideX = 0.9f;
-            float sideHalf = 0.07000002f;
+            float sideHalf = (C.PortHalfW - C.PortInnerHalfW) * 0.5f;
             float topY = 0.87f;
-            float topHalf = 0.06999999f;
+            float topHalf = (C.PortHeight - C.PortInnerTop) * 0.5f;
             float bottomY = 0.07f;
             int perSide = 4;
 
@@ -472,8 +472,8 @@ namespace EnergyHub
                     // The lip sits 0.03 in front of the socket's outer face, so it frames the
                     // opening rather than sharing a plane with the body.
                     float lipZ = z1 + sign * 0.03f;
-                    Box(lip, new Vector3(x - 0.91499996f, 0.54f, lipZ), new Vector3(0.08500001f, 0.4f, 0.03f));
-                    Box(lip, new Vector3(x + 0.91499996f, 0.54f, lipZ), new Vector3(0.08500001f, 0.4f, 0.03f));
+                    Box(lip, new Vector3(x - (1f + C.PortInnerHalfW) * 0.5f, 0.54f, lipZ), new Vector3((1f - C.PortInnerHalfW) * 0.5f, 0.4f, 0.03f));
+                    Box(lip, new Vector3(x + (1f + C.PortInnerHalfW) * 0.5f, 0.54f, lipZ), new Vector3((1f - C.PortInnerHalfW) * 0.5f, 0.4f, 0.03f));
                     Box(lip, new Vector3(x, 0.87f, lipZ), new Vector3(1f, 0.08499998f, 0.03f));
                     Box(lip, new Vector3(x, 0.055f, lipZ), new Vector3(1f, 0.085f, 0.03f));
 
@@ -519,16 +519,16 @@ namespace EnergyHub
             {
                 // Each ring row includes the poles. The quads there collapse to triangles, and the
                 // averaged `want` still gives them a usable winding.
-                float t0 = 3.1415927f * ring / rings;
-                float t1 = 3.1415927f * (ring + 1) / rings;
+                float t0 = Mathf.PI * ring / rings;
+                float t1 = Mathf.PI * (ring + 1) / rings;
                 float ct0 = Mathf.Cos(t0);
                 float st0 = Mathf.Sin(t0);
                 float ct1 = Mathf.Cos(t1);
                 float st1 = Mathf.Sin(t1);
                 for (int k = 0; k < seg; k++)
                 {
-                    float a0 = 6.2831855f * k / seg;
-                    float a1 = 6.2831855f * (k + 1) / seg;
+                    float a0 = Mathf.PI * 2f * k / seg;
+                    float a1 = Mathf.PI * 2f * (k + 1) / seg;
                     float ca0 = Mathf.Cos(a0);
                     float sa0 = Mathf.Sin(a0);
                     float ca1 = Mathf.Cos(a1);
@@ -551,8 +551,8 @@ namespace EnergyHub
             float bottom = y - thick * 0.5f;
             for (int k = 0; k < seg; k++)
             {
-                float a0 = 6.2831855f * k / seg;
-                float a1 = 6.2831855f * (k + 1) / seg;
+                float a0 = Mathf.PI * 2f * k / seg;
+                float a1 = Mathf.PI * 2f * (k + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -623,8 +623,8 @@ namespace EnergyHub
             float slope = (r1 - r0) / Mathf.Max(0.0001f, y1 - y0);
             for (int k = 0; k < seg; k++)
             {
-                float a0 = 6.2831855f * k / seg;
-                float a1 = 6.2831855f * (k + 1) / seg;
+                float a0 = Mathf.PI * 2f * k / seg;
+                float a1 = Mathf.PI * 2f * (k + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -647,8 +647,8 @@ namespace EnergyHub
             Vector3 n = new Vector3(0f, sign, 0f);
             for (int k = 0; k < seg; k++)
             {
-                float a0 = 6.2831855f * k / seg;
-                float a1 = 6.2831855f * (k + 1) / seg;
+                float a0 = Mathf.PI * 2f * k / seg;
+                float a1 = Mathf.PI * 2f * (k + 1) / seg;
                 Vector3 v0 = off + new Vector3(Mathf.Cos(a0) * r, y, Mathf.Sin(a0) * r);
                 Vector3 v1 = off + new Vector3(Mathf.Cos(a1) * r, y, Mathf.Sin(a1) * r);
                 AddTri(p, center, v0, v1, n, n, n, n);

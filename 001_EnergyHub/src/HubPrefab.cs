@@ -144,7 +144,7 @@ namespace EnergyHub
             float z0 = -2f * (per - 1) * 0.5f;        // -3
             // Ports sit just outside the 4.3 half-width shell so they clear the body on both
             // sides.
-            float zOff = 4.8700004f;                  // 约 4.87（壳 4.3 + 余量）
+            float zOff = C.BaseRadius + 0.57f;        // 约 4.87（壳 4.3 + 余量）
             for (int side = 0, idx = 0; side < 2 && idx < count; side++)
             {
                 float sg = (side == 0) ? -zOff : zOff;
