@@ -86,7 +86,7 @@ namespace EnergyHub
                 // An effect is kept only while its slot is in range, still holds the same entity
                 // id and has prototype id 8000. A recycled slot with a different id or prototype
                 // counts as dismantled.
-                if (pool != null && id > 0 && id < pool.Length && pool[id].id == id && pool[id].protoId == 8000) continue;
+                if (pool != null && id > 0 && id < pool.Length && pool[id].id == id && pool[id].protoId == C.ItemId) continue;
                 if (rm == null) rm = new List<int>();
                 rm.Add(id);
             }

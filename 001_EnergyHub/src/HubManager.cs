@@ -159,7 +159,7 @@ namespace EnergyHub
                         planetId = planetId,
                         pos = pool[eid].pos,
                         hasPos = true,
-                        level = Mathf.Clamp(PoolTech.Level, 1, 20),   // 新枢纽随当前枢纽池科技等级
+                        level = Mathf.Clamp(PoolTech.Level, 1, C.MaxPoolLevel),   // 新枢纽随当前枢纽池科技等级
                     };
                     dict[eid] = info;
                 }
@@ -297,7 +297,7 @@ namespace EnergyHub
                         ComputeDemand(info, exc, ps);
                         info.fxTarget = replayTarget;
                         info.fxReason = replayTarget > 0.5f ? "" : replayReason;
-                        float replayStep = (replayTarget > info.fxLevel ? 0.85f : 1.8f) * dt;
+                        float replayStep = (replayTarget > info.fxLevel ? C.FxRisePerSec : C.FxFallPerSec) * dt;
                         info.fxLevel = Mathf.MoveTowards(info.fxLevel, replayTarget, replayStep);
                         if (root != null)
                         {
@@ -341,7 +341,7 @@ namespace EnergyHub
                             exc.state = dir > 0 ? 1f : dir < 0 ? -1f : 0f;
                             exc.targetState = exc.state;
                             ApplyChargeCap(info, ref exc, dir, ps);
-                            if (poolActive || dir != 0) info.gridHold = 1.5f;
+                            if (poolActive || dir != 0) info.gridHold = C.FxHoldSec;
                             target = poolActive || dir != 0 || info.gridHold > 0f ? 1f : 0f;
                             if (exc.networkId <= 0) reason = "没有接入电网";
                             else reason = !info.linked ? "没有接收端连接" : "本星球电网没有空闲能量";
@@ -448,7 +448,7 @@ namespace EnergyHub
                                 }
                             }
                             bool flowing = moved > 0 || pendingBefore > 0 || exc.currPoolEnergy > 0;
-                            if (flowing || dir != 0) info.gridHold = 1.5f;
+                            if (flowing || dir != 0) info.gridHold = C.FxHoldSec;
                             target = info.linked && (flowing || info.gridHold > 0f) || dir != 0 ? 1f : 0f;
                             if (exc.networkId <= 0) reason = "没有接入电网";
                             else reason = !info.linked ? "未连接发送端" : "没有在途能量";
@@ -474,7 +474,7 @@ namespace EnergyHub
                             exc.state = dir > 0 ? 1f : dir < 0 ? -1f : 0f;
                             exc.targetState = exc.state;
                             ApplyChargeCap(info, ref exc, dir, ps);
-                            if (dir != 0) info.gridHold = 1.5f;
+                            if (dir != 0) info.gridHold = C.FxHoldSec;
                             target = dir != 0 || info.gridHold > 0f ? 1f : 0f;
                             if (exc.networkId <= 0) reason = "没有接入电网";
                             else if (dir > 0) reason = "仅蓄电：正在充电";
@@ -500,7 +500,7 @@ namespace EnergyHub
                     ps.excPool[entity.powerExcId] = exc;
                     info.fxTarget = target;
                     info.fxReason = target > 0.5f ? "" : reason;
-                    float step = (target > info.fxLevel ? 0.85f : 1.8f) * dt;
+                    float step = (target > info.fxLevel ? C.FxRisePerSec : C.FxFallPerSec) * dt;
                     info.fxLevel = Mathf.MoveTowards(info.fxLevel, target, step);
                     if (root != null)
                     {
@@ -894,7 +894,7 @@ namespace EnergyHub
                 info.starveNeed = need == 2 ? "翘曲器+透镜" : need == 1 ? "信息矩阵" : null;
             }
             // 等级只升不降
-            int newLevel = Math.Max(1, Math.Min(20, level));
+            int newLevel = Math.Max(1, Math.Min(C.MaxPoolLevel, level));
             if (newLevel > info.level) info.level = newLevel;
             if (oldLevel != info.level)
             {
@@ -1123,7 +1123,7 @@ namespace EnergyHub
         {
             if (info == null) return;
             if (info.level < 1) info.level = 1;
-            if (info.level > 20) info.level = 20;
+            if (info.level > C.MaxPoolLevel) info.level = C.MaxPoolLevel;
 
             long pool = C.PoolOf(info.level);
             if (exc.maxPoolEnergy != pool) exc.maxPoolEnergy = pool;
@@ -1136,7 +1136,7 @@ namespace EnergyHub
         /// <summary>跟随「能量枢纽」研究等级（最高 20 级）。</summary>
         private static void SyncResearchLevel()
         {
-            int to = Mathf.Clamp(PoolTech.Level, 1, 20);
+            int to = Mathf.Clamp(PoolTech.Level, 1, C.MaxPoolLevel);
             if (to <= 1) return;
             foreach (var planet in _byPlanet.Values)
             {
@@ -1349,7 +1349,7 @@ namespace EnergyHub
                     row.peerTotal = asSender ? other.totalSent : other.totalReceived;
                     if (asReceiver)
                     {
-                        row.demandValid = other.demandFresh && Time.time - other.demandStamp <= 3f;
+                        row.demandValid = other.demandFresh && Time.time - other.demandStamp <= C.DemandTimeout;
                         row.demand = other.demand;
                         row.granted = other.granted;
                     }
@@ -1394,7 +1394,7 @@ namespace EnergyHub
                 if (deficit > 0) planetNeed = deficit * 60L;
             }
             info.planetNeed = planetNeed;
-            long extra = (long)(planetNeed * 5d);
+            long extra = (long)(planetNeed * C.DemandSeconds);
             long roomLeft = room - baseNeed;
             if (roomLeft < 0) roomLeft = 0;
             if (extra > roomLeft) extra = roomLeft;
@@ -1518,7 +1518,7 @@ namespace EnergyHub
                 long room = C.PendingCapOf(recv.level) - GetPending(rp, re);
                 if (room <= 0) continue;
                 long want;
-                if (recv.demandFresh && Time.time - recv.demandStamp <= 3f)
+                if (recv.demandFresh && Time.time - recv.demandStamp <= C.DemandTimeout)
                 {
                     want = recv.demand;
                 }
@@ -1916,19 +1916,18 @@ namespace EnergyHub
         private static int RoomFor(StorageComponent stg, int itemId)
         {
             if (stg == null || stg.grids == null || itemId <= 0 || itemId >= 12000) return 0;
-            const int stackMax = 10000;
             int room = 0;
             int n = Math.Min(stg.size, stg.grids.Length);
             for (int i = 0; i < n; i++)
             {
                 if (stg.grids[i].itemId == itemId)
                 {
-                    int stack = stg.grids[i].stackSize > 0 ? stg.grids[i].stackSize : stackMax;
+                    int stack = stg.grids[i].stackSize > 0 ? stg.grids[i].stackSize : C.SlotStackMax;
                     if (stack > stg.grids[i].count) room += stack - stg.grids[i].count;
                 }
                 else if (stg.grids[i].itemId == 0)
                 {
-                    if (stg.grids[i].filter == 0 || stg.grids[i].filter == itemId) room += stackMax;
+                    if (stg.grids[i].filter == 0 || stg.grids[i].filter == itemId) room += C.SlotStackMax;
                 }
             }
             return room;
@@ -1940,8 +1939,8 @@ namespace EnergyHub
             int n = Math.Min(stg.size, stg.grids.Length);
             for (int i = 0; i < n; i++)
             {
-                if (stg.grids[i].itemId == itemId && stg.grids[i].stackSize < 10000)
-                    stg.grids[i].stackSize = 10000;
+                if (stg.grids[i].itemId == itemId && stg.grids[i].stackSize < C.SlotStackMax)
+                    stg.grids[i].stackSize = C.SlotStackMax;
             }
         }
 
@@ -1951,11 +1950,11 @@ namespace EnergyHub
         private static void EnsureSlotSize(StorageComponent stg)
         {
             if (stg == null || stg.grids == null) return;
-            if (stg.size < 84)
+            if (stg.size < C.SlotCount)
             {
                 try
                 {
-                    stg.SetSize(84);
+                    stg.SetSize(C.SlotCount);
                 }
                 catch (Exception e)
                 {
@@ -1969,7 +1968,7 @@ namespace EnergyHub
             int n = Math.Min(stg.size, stg.grids.Length);
             for (int i = 0; i < n; i++)
             {
-                if (stg.grids[i].stackSize < 10000) stg.grids[i].stackSize = 10000;
+                if (stg.grids[i].stackSize < C.SlotStackMax) stg.grids[i].stackSize = C.SlotStackMax;
             }
         }
 
@@ -2327,7 +2326,7 @@ namespace EnergyHub
                         }
                         if (version == 6) r.ReadBoolean();
                         if (info.level < 1) info.level = 1;
-                        if (info.level > 20) info.level = 20;
+                        if (info.level > C.MaxPoolLevel) info.level = C.MaxPoolLevel;
                         if (info.level > maxLevel) maxLevel = info.level;
                         dict[info.entityId] = info;
                         if (info.mode == (int)HubMode.Receive && info.peerEntityId > 0)

@@ -344,7 +344,7 @@ namespace EnergyHub
             for (int s = 0; s < tris.Count; s++) triCount += tris[s].Length / 3;
             Plugin.Log.LogInfo("棱镜塔已构建: submesh=" + tris.Count.ToString() + " 顶点=" + verts.Count.ToString()
                 + " 三角=" + triCount.ToString() + "（玻璃 " + glass.V.Count.ToString() + " / 壳体 " + hull.V.Count.ToString()
-                + " / 结构 " + frame.V.Count.ToString() + " / 发光 " + glow.V.Count.ToString() + "） 高=" + 32f.ToString()
+                + " / 结构 " + frame.V.Count.ToString() + " / 发光 " + glow.V.Count.ToString() + "） 高=" + C.Height.ToString()
                 + " 中心核 y=29.80 r=0.86（三颗公转球由特效层提供）");
             return mesh;
         }
@@ -779,7 +779,7 @@ namespace EnergyHub
             if (LDB.items == null || LDB.items.dataArray == null) return new Material[0];
             foreach (ItemProto item in LDB.items.dataArray)
             {
-                if (item == null || item.ID == 8000 || item.prefabDesc == null) continue;
+                if (item == null || item.ID == C.ItemId || item.prefabDesc == null) continue;
                 if (onlyExchanger && !item.prefabDesc.isPowerExchanger) continue;
                 Material[][] lods = item.prefabDesc.lodMaterials;
                 if (lods != null && lods.Length != 0 && lods[0] != null && lods[0].Length != 0)

@@ -151,7 +151,7 @@ namespace EnergyHub
         /// </summary>
         private static void Postfix(ModelProto __instance)
         {
-            if (__instance == null || __instance.ID != 700) { return; }
+            if (__instance == null || __instance.ID != C.ModelId) { return; }
             if (Protos.OurModel != null && __instance != Protos.OurModel) { return; }
             try
             {
@@ -189,8 +189,8 @@ namespace EnergyHub
                 if (set == null || set.dataArray == null) { return; }
                 ModelProto mine = FindOurs(set.dataArray);
                 if (mine == null) { return; }
-                if (mine.ID != 700) { RepairId(set, mine); }
-                if (set.modelArray == null || set.modelArray.Length < 701 || set.modelArray[700] != mine) { Rebuild(set, mine); }
+                if (mine.ID != C.ModelId) { RepairId(set, mine); }
+                if (set.modelArray == null || set.modelArray.Length < C.ModelId + 1 || set.modelArray[C.ModelId] != mine) { Rebuild(set, mine); }
             }
             catch (Exception ex) { Plugin.Log.LogWarning("修正 modelArray 失败: " + ex.Message); }
         }
@@ -211,7 +211,7 @@ namespace EnergyHub
             }
             for (int j = 0; j < data.Length; j++)
             {
-                if (data[j] != null && data[j].ID == 700) { return data[j]; }
+                if (data[j] != null && data[j].ID == C.ModelId) { return data[j]; }
             }
             return null;
         }
@@ -219,8 +219,8 @@ namespace EnergyHub
         private static void RepairId(ModelProtoSet set, ModelProto mine)
         {
             int was = mine.ID;
-            mine.ID = 700;
-            Plugin.Log.LogWarning("模型 id 被 LDBTool 的自定义 ID 配置改成了 " + was + "（应为 " + 700 + "），已在运行时纠正并重建 modelArray。 彻底解决：把 BepInEx/config/LDBTool/LDBTool.CustomID.cfg 里 [Model] 段名称为 " + mine.Name + " 的旧值删掉（或改成 " + 700 + "）。");
+            mine.ID = C.ModelId;
+            Plugin.Log.LogWarning("模型 id 被 LDBTool 的自定义 ID 配置改成了 " + was + "（应为 " + C.ModelId + "），已在运行时纠正并重建 modelArray。 彻底解决：把 BepInEx/config/LDBTool/LDBTool.CustomID.cfg 里 [Model] 段名称为 " + mine.Name + " 的旧值删掉（或改成 " + C.ModelId + "）。");
             Rebuild(set, mine);
         }
 
@@ -233,7 +233,7 @@ namespace EnergyHub
         private static void Rebuild(ModelProtoSet set, ModelProto mine)
         {
             ModelProto[] data = set.dataArray;
-            int size = Math.Max(701, data.Length + 64);
+            int size = Math.Max(C.ModelId + 1, data.Length + 64);
             if (Compat.BigMod)
             {
                 size = Math.Max(size, 1024);
@@ -244,7 +244,7 @@ namespace EnergyHub
                 ModelProto p = data[i];
                 if (p != null && p.ID > 0 && p.ID < size) { array[p.ID] = p; }
             }
-            if (mine != null && 700 < size) { array[700] = mine; }
+            if (mine != null && C.ModelId < size) { array[C.ModelId] = mine; }
             set.modelArray = array;
         }
     }
@@ -258,15 +258,15 @@ namespace EnergyHub
         /// </summary>
         private static void Prefix(ItemProto __instance)
         {
-            if (__instance == null || __instance.ID != 8000) { return; }
+            if (__instance == null || __instance.ID != C.ItemId) { return; }
             Patch_ModelArray.Ensure();
             Protos.EnsureIcon();
             try
             {
                 ModelProtoSet set = LDB.models;
-                if (set != null && set.modelArray != null && 700 < set.modelArray.Length)
+                if (set != null && set.modelArray != null && C.ModelId < set.modelArray.Length)
                 {
-                    ModelProto mp = set.modelArray[700];
+                    ModelProto mp = set.modelArray[C.ModelId];
                     if (mp != null && mp.prefabDesc == null) { mp.prefabDesc = HubPrefab.GetDesc(); }
                 }
             }
@@ -344,7 +344,7 @@ namespace EnergyHub
                 PlanetFactory f = LocalFactory;
                 if (f == null || f.entityPool == null || objId >= f.entityPool.Length) { return; }
                 EntityData ed = f.entityPool[objId];
-                if (ed.id != objId || ed.protoId != 8000) { return; }
+                if (ed.id != objId || ed.protoId != C.ItemId) { return; }
                 _masked = true;
                 _maskId = objId;
                 _saveExc = ed.powerExcId;
@@ -382,7 +382,7 @@ namespace EnergyHub
                 PlanetFactory ff = LocalFactory;
                 if (ff == null || ff.entityPool == null || objId >= ff.entityPool.Length) { HubWindow.CloseIfOpen(); return; }
                 EntityData ed = ff.entityPool[objId];
-                if (ed.id != objId || ed.protoId != 8000) { HubWindow.CloseIfOpen(); return; }
+                if (ed.id != objId || ed.protoId != C.ItemId) { HubWindow.CloseIfOpen(); return; }
                 __instance.ShutAllFunctionWindow();
                 HubWindow.OpenWindow(ed.id);
             }
@@ -410,7 +410,7 @@ namespace EnergyHub
                 // can be checked.
                 int entityId = f.powerSystem.excPool[exId].entityId;
                 if (entityId <= 0 || entityId >= f.entityPool.Length) { return true; }
-                if (f.entityPool[entityId].protoId != 8000) { return true; }
+                if (f.entityPool[entityId].protoId != C.ItemId) { return true; }
                 Plugin.Log.LogInfo("拦截原版能量枢纽窗口（本建筑由专用窗口接管）");
                 return false;
             }
@@ -443,7 +443,7 @@ namespace EnergyHub
                 if (planetFactory == null || planetFactory.entityPool == null) { return true; }
                 int entityId = __instance.entityId;
                 if (entityId <= 0 || entityId >= planetFactory.entityPool.Length) { return true; }
-                if (planetFactory.entityPool[entityId].protoId == 8000)
+                if (planetFactory.entityPool[entityId].protoId == C.ItemId)
                 {
                     return false;
                 }

@@ -97,7 +97,7 @@ namespace EnergyHub
 
             // 电力节点
             desc.isPowerNode = true;
-            desc.powerConnectDistance = 12f;
+            desc.powerConnectDistance = C.PowerConnectDistance;
             // Zero cover radius makes this a wire-only node that powers no area around it.
             desc.powerCoverRadius = 0f;
             // 电力连接点高度
@@ -105,19 +105,19 @@ namespace EnergyHub
 
             // 仓储
             desc.isStorage = true;
-            desc.storageCol = 6;
-            desc.storageRow = 14;
+            desc.storageCol = C.SlotCols;
+            desc.storageRow = C.SlotRows;
 
             // 碰撞与尺寸
             desc.roughRadius = 4.3f;
-            desc.roughHeight = 32f;
+            desc.roughHeight = C.Height;
             desc.roughWidth = 8.6f;
             desc.dragBuild = false;
             desc.blueprintBoxSize = new Vector2(8.6f, 8.6f);
             desc.buildingGizmoCenter = new Vector3(0f, 16f, 0f);
             desc.buildingGizmoExt = new Vector3(4.3f, 16f, 4.3f);
             desc.barWidth = 8.6f;
-            desc.barHeight = 32f;
+            desc.barHeight = C.Height;
 
             // 接口（两侧各 4 个）
             desc.portPoses = BuildPortPoses(PortCount);
@@ -217,7 +217,7 @@ namespace EnergyHub
             var trig = so.AddComponent<BoxCollider>();
             trig.isTrigger = true;
             trig.center = new Vector3(0f, 16f, 0f);
-            trig.size = new Vector3(8.6f, 32f, 8.6f);
+            trig.size = new Vector3(8.6f, C.Height, 8.6f);
 
             GameObject so2 = new GameObject("collider-physics");
             so2.transform.SetParent(root.transform, false);
@@ -226,7 +226,7 @@ namespace EnergyHub
             phys.center = new Vector3(0f, 16f, 0f);
             // Solid box is 8.17 wide, slightly inside the 8.6 trigger, so the build check sees the
             // full footprint while physical contact stays smaller.
-            phys.size = new Vector3(8.17f, 32f, 8.17f);
+            phys.size = new Vector3(8.17f, C.Height, 8.17f);
         }
     }
 }

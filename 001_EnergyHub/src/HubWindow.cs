@@ -853,8 +853,8 @@ namespace EnergyHub
                               : "发送：抽电网的电存池，接收端「连接」后外送；速率由能量池等级决定。";
                 // Level 20 is the cap. Below it, the line shows the matrix cost of the next level,
                 // level + 1.
-                _hintText.text += info.level >= 20
-                    ? ("\n能量池已满级（" + 20 + " 级）。")
+                _hintText.text += info.level >= C.MaxPoolLevel
+                    ? ("\n能量池已满级（" + C.MaxPoolLevel + " 级）。")
                     : ("\n能量池升级在「科技 → 升级」页研究（" + C.PoolTechCostOf(info.level) + " 引力矩阵升到 " + (info.level + 1) + " 级）。");
             }
         }
@@ -869,7 +869,7 @@ namespace EnergyHub
             // 标题随模式切换
             if (_slotTitle != null)
             {
-                _slotTitle.text = sending ? ("消耗物品卡槽（每格 " + 10000 + " 个）")
+                _slotTitle.text = sending ? ("消耗物品卡槽（每格 " + C.SlotStackMax + " 个）")
                        : recv ? "对端耗材（由发送端提供，本端不消耗）" : "塔内存料（本模式不消耗耗材）";
                 _slotTitle.color = Skin.DimColor;
             }
@@ -929,7 +929,7 @@ namespace EnergyHub
                 cell.tag.text = required ? cell.tagBase : awaitingLink ? "待连接" : "未启用";
                 cell.tag.color = required ? Skin.AccentColor : grey;
                 cell.name.color = active ? Skin.TextColor : grey;
-                cell.count.text = count + " / " + 10000;
+                cell.count.text = count + " / " + C.SlotStackMax;
                 cell.count.color = count > 0 ? (active ? Skin.TextColor : Skin.DimColor) : (active ? Skin.WarnColor : grey);
                 // Inactive icons are drawn at 35% alpha.
                 cell.icon.color = active ? Color.white : new Color(1f, 1f, 1f, 0.35f);
@@ -943,9 +943,9 @@ namespace EnergyHub
         {
             if (_levelText == null || info == null) return;
             // Display only: the level is clamped to 1..20, and 20 counts as full.
-            int lv = Mathf.Clamp(info.level, 1, 20);
-            bool full = lv >= 20;
-            _levelText.text = lv + " / " + 20 + " 级    容量 " + UI.FmtEnergy(info.Capacity)
+            int lv = Mathf.Clamp(info.level, 1, C.MaxPoolLevel);
+            bool full = lv >= C.MaxPoolLevel;
+            _levelText.text = lv + " / " + C.MaxPoolLevel + " 级    容量 " + UI.FmtEnergy(info.Capacity)
                             + "    充放 " + UI.FmtPower(C.ExchangePerTickOf(lv) * 60L)
                             + (full ? "    （已满级）" : "    （下一级 " + C.PoolTechCostOf(lv) + " 引力矩阵）");
             _levelText.color = full ? Skin.OkColor : Skin.TextColor;

@@ -19,7 +19,7 @@ namespace EnergyHub
         /// Defaults that Resolve overwrites only when it finds a matching item.
         /// </summary>
         public static int InformationMatrix = 6004;
-        public static int GravitonMatrix = 6005;
+        public static int GravitonMatrix = C.GravitonMatrixDefault;
         public static int Warper = 1210;
         public const int DarkFogLens = 1211;
         public const int GravityLens = 1209;

@@ -19,11 +19,11 @@ namespace EnergyHub
         {
             if (_entityFixed > 0)
             {
-                Plugin.Log.LogInfo("模型 id 迁移：存档里 " + _entityFixed + " 台旧枢纽（模型 " + 666 + " → " + 700 + "）已修正");
+                Plugin.Log.LogInfo("模型 id 迁移：存档里 " + _entityFixed + " 台旧枢纽（模型 " + C.LegacyModelId + " → " + C.ModelId + "）已修正");
             }
             if (_blueprintFixed > 0)
             {
-                Plugin.Log.LogInfo("模型 id 迁移：蓝图里 " + _blueprintFixed + " 个旧枢纽（模型 " + 666 + " → " + 700 + "）已修正");
+                Plugin.Log.LogInfo("模型 id 迁移：蓝图里 " + _blueprintFixed + " 个旧枢纽（模型 " + C.LegacyModelId + " → " + C.ModelId + "）已修正");
             }
             _entityFixed = 0;
             _blueprintFixed = 0;
@@ -38,9 +38,9 @@ namespace EnergyHub
             {
                 try
                 {
-                    if (__instance.protoId != 8000) { return; }
-                    if (__instance.modelIndex == 700) { return; }
-                    __instance.modelIndex = 700;
+                    if (__instance.protoId != C.ItemId) { return; }
+                    if (__instance.modelIndex == C.ModelId) { return; }
+                    __instance.modelIndex = C.ModelId;
                     _entityFixed++;
                 }
                 catch (Exception ex) { Plugin.Log.LogWarning("模型 id 迁移（实体）失败: " + ex.Message); }
@@ -54,10 +54,10 @@ namespace EnergyHub
             {
                 try
                 {
-                    if (__instance == null || __instance.itemId != 8000) { return; }
+                    if (__instance == null || __instance.itemId != C.ItemId) { return; }
                     // Records already at 700 are left alone and not counted.
-                    if (__instance.modelIndex == 700) { return; }
-                    __instance.modelIndex = 700;
+                    if (__instance.modelIndex == C.ModelId) { return; }
+                    __instance.modelIndex = C.ModelId;
                     _blueprintFixed++;
                 }
                 catch (Exception ex) { Plugin.Log.LogWarning("模型 id 迁移（蓝图）失败: " + ex.Message); }

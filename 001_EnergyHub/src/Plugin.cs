@@ -20,7 +20,7 @@ using xiaoye97;
 namespace EnergyHub
 {
     // 星际能量枢纽塔：插件入口
-    [BepInPlugin("com.energyhub.dsp", "星际能量枢纽塔", "1.20.1")]
+    [BepInPlugin(C.Guid, C.Name, C.Version)]
     [BepInDependency("dsp.common-api.CommonAPI", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("me.xiaoye97.plugin.Dyson.LDBTool", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("crecheng.DSPModSave", BepInDependency.DependencyFlags.HardDependency)]
@@ -63,7 +63,7 @@ namespace EnergyHub
 
             try
             {
-                _harmony = new Harmony("com.energyhub.dsp");
+                _harmony = new Harmony(C.Guid);
                 _harmony.PatchAll(typeof(Plugin).Assembly);
                 // The patched methods are counted only for the log line.
                 int n = 0; foreach (var _ in _harmony.GetPatchedMethods()) n++;

@@ -24,12 +24,12 @@ namespace EnergyHub
         /// This is the preferred id; Layout switches to another id when a different tech already
         /// holds this one.
         /// </summary>
-        const int DefaultId = 2999;
+        const int DefaultId = C.PoolTechFixedId;
         /// <summary>
         /// The number of researchable levels, so the pool level runs from 1 to LevelNodes + 1,
         /// which is 20.
         /// </summary>
-        const int LevelNodes = 19;
+        const int LevelNodes = C.PoolTechSteps;
 
         public static int Level => _level;
         public static int ResearchCount => _level - 1;
@@ -66,10 +66,10 @@ namespace EnergyHub
             TechProto t = new TechProto
             {
                 ID = DefaultId,
-                Name = "EnergyHub.PoolTech.Name",
+                Name = C.LPoolTechName,
                 SID = "", sid = "",
-                Desc = "EnergyHub.PoolTech.Desc",
-                Conclusion = "EnergyHub.PoolTech.Conclusion",
+                Desc = C.LPoolTechDesc,
+                Conclusion = C.LPoolTechConclusion,
                 Published = true,
                 IsHiddenTech = false,
                 IsObsolete = false,
@@ -79,12 +79,12 @@ namespace EnergyHub
                 UnlockRecipes = new int[0], UnlockFunctions = new int[0], UnlockValues = new double[0],
                 AddItems = new int[0], AddItemCounts = new int[0],
                 Items = new[] { Items.GravitonMatrix },
-                ItemPoints = new[] { 1 },
+                ItemPoints = new[] { C.PoolTechItemPoints },
                 IsLabTech = true,
                 Level = 0, MaxLevel = LevelNodes,
-                HashNeeded = 0,
-                LevelCoef1 = 3240000, LevelCoef2 = 360000,
-                IconPath = "Icons/Tech/1512",
+                HashNeeded = C.PoolTechHashNeeded,
+                LevelCoef1 = C.PoolTechCoef1, LevelCoef2 = C.PoolTechCoef2,
+                IconPath = C.TechIconFallback,
                 IconTag = "",
                 // 先占位，下面 Layout() 会把它摆到升级页的空位上
                 Position = Vector2.zero,
@@ -112,7 +112,7 @@ namespace EnergyHub
             TechProto mine = FindInArray(protos, DefaultId);
             // LDBTool 建表时可能换了对象实例：按本地化 key 认回自己的对象
             bool mineIsOurs = mine != null && (ReferenceEquals(mine, _ours)
-                || string.Equals(mine.Name, "EnergyHub.PoolTech.Name", System.StringComparison.Ordinal));
+                || string.Equals(mine.Name, C.LPoolTechName, System.StringComparison.Ordinal));
             if (mineIsOurs && !ReferenceEquals(mine, _ours))
             {
                 Plugin.Log.LogInfo(
@@ -150,13 +150,13 @@ namespace EnergyHub
             // Cost, level and unlock fields are all rewritten here. This gives a replaced instance
             // or the empty fallback the same definition that PreAdd set.
             mine.Items = new[] { Items.GravitonMatrix };              // 材料：引力矩阵
-            mine.ItemPoints = new[] { 1 };
+            mine.ItemPoints = new[] { C.PoolTechItemPoints };
             mine.IsLabTech = true;
             mine.Level = 0;
             mine.MaxLevel = LevelNodes;
-            mine.HashNeeded = 0;
-            mine.LevelCoef1 = 3240000;
-            mine.LevelCoef2 = 360000;
+            mine.HashNeeded = C.PoolTechHashNeeded;
+            mine.LevelCoef1 = C.PoolTechCoef1;
+            mine.LevelCoef2 = C.PoolTechCoef2;
             mine.UnlockRecipes = new int[0];
             mine.UnlockFunctions = new int[0];
             mine.UnlockValues = new double[0];
@@ -479,7 +479,7 @@ namespace EnergyHub
             {
                 UnityEngine.Sprite ic = Items.Icon(Items.GravitonMatrix);
                 if (ic == null)
-                    ic = UnityEngine.Resources.Load<UnityEngine.Sprite>("Icons/Tech/1512");
+                    ic = UnityEngine.Resources.Load<UnityEngine.Sprite>(C.TechIconFallback);
                 if (ic != null) _iconRef(t) = ic;
             }
             catch (System.Exception e)

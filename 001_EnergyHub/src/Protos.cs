@@ -61,7 +61,7 @@ namespace EnergyHub
             // -------- Model（700）--------
             var model = new ModelProto
             {
-                ID = 700, Name = "EnergyHub.Model.Name", SID = "", sid = "", OverrideName = "",
+                ID = C.ModelId, Name = C.LModelName, SID = "", sid = "", OverrideName = "",
                 ObjectType = EObjectType.Entity,
                 RendererType = 0, RotSymmetry = 4,
                 HpMax = 80000, HpUpgrade = 0, HpRecover = 0,
@@ -76,11 +76,11 @@ namespace EnergyHub
             // -------- 物品（8000）--------
             var item = new ItemProto
             {
-                ID = 8000, Name = "EnergyHub.Item.Name", SID = "", Type = EItemType.Logistics, SubID = 0,
+                ID = C.ItemId, Name = C.LItemName, SID = "", Type = EItemType.Logistics, SubID = 0,
                 StackSize = 20,
                 Grade = 0, Upgrades = new int[0], IsEntity = true, CanBuild = true, BuildInGas = false,
-                ModelIndex = 700, ModelCount = 1, HpMax = 3000, IconPath = "", Description = "EnergyHub.Item.Desc",
-                GridIndex = 2114, BuildIndex = 607, BuildMode = 1, UnlockKey = 0, PreTechOverride = 0,
+                ModelIndex = C.ModelId, ModelCount = 1, HpMax = 3000, IconPath = "", Description = C.LItemDesc,
+                GridIndex = C.GridIndex, BuildIndex = C.BuildIndex, BuildMode = 1, UnlockKey = 0, PreTechOverride = 0,
                 DescFields = new int[0]
             };
             // The icon is drawn before the item is queued; ModelIndex 700 ties the item to the
@@ -92,11 +92,11 @@ namespace EnergyHub
             // -------- 配方（300）--------
             var recipe = new RecipeProto
             {
-                ID = 300, Name = "EnergyHub.Recipe.Name", SID = "",
+                ID = C.RecipeId, Name = C.LRecipeName, SID = "",
                 Type = ERecipeType.Assemble,
                 TimeSpend = 300, Items = new[] { 2206, 2206, 2206, 2206 }, ItemCounts = new[] { 5, 5, 100, 5 },
-                Results = new[] { 8000 }, ResultCounts = new[] { 1 },
-                GridIndex = 2114, Handcraft = true, Explicit = true, Description = "EnergyHub.Recipe.Desc",
+                Results = new[] { C.ItemId }, ResultCounts = new[] { 1 },
+                GridIndex = C.GridIndex, Handcraft = true, Explicit = true, Description = C.LRecipeDesc,
                 IconPath = "", IconTag = "", NonProductive = false
             };
             // All four ingredients start as item 2206 with counts 5, 5, 100 and 5;
@@ -200,7 +200,7 @@ namespace EnergyHub
                 // recipe; the log shows whether key 300 is present.
                 RecipeProto.InitRecipeItems();
                 Plugin.Log.LogInfo("已补跑 InitRecipeItems: 配方执行数据=" + (RecipeProto.recipeExecuteData != null ? RecipeProto.recipeExecuteData.Count : 0) +
-                    " 含本mod=" + (RecipeProto.recipeExecuteData != null && RecipeProto.recipeExecuteData.ContainsKey(300)));
+                    " 含本mod=" + (RecipeProto.recipeExecuteData != null && RecipeProto.recipeExecuteData.ContainsKey(C.RecipeId)));
             }
             catch (Exception ex) { Plugin.Log.LogWarning("补跑 InitRecipeItems 失败: " + ex.Message); }
 
@@ -214,7 +214,7 @@ namespace EnergyHub
                 // logged Array.IndexOf value is -1 when 8000 is not among the generator entries.
                 ItemProto.InitPowerFacilityIndices();
                 Plugin.Log.LogInfo("已补跑 InitPowerFacilityIndices: 发电索引=" + ItemProto.powerGenIndex2Id.Length +
-                    " 耗电索引=" + ItemProto.powerConIndex2Id.Length + " 含本mod=" + Array.IndexOf(ItemProto.powerGenIndex2Id, 8000));
+                    " 耗电索引=" + ItemProto.powerConIndex2Id.Length + " 含本mod=" + Array.IndexOf(ItemProto.powerGenIndex2Id, C.ItemId));
             }
             catch (Exception ex) { Plugin.Log.LogWarning("补 InitPowerFacilityIndices 失败: " + ex.Message); }
 
@@ -228,15 +228,15 @@ namespace EnergyHub
             if (item == null) return;
             ItemProto anchor = null;
             // An exception from Select counts as having no anchor.
-            try { anchor = LDB.items != null ? LDB.items.Select(2206) : null; }
+            try { anchor = LDB.items != null ? LDB.items.Select(C.BuildIndexAnchor) : null; }
             catch { anchor = null; }
             // The page is the hundreds part of item 2206's BuildIndex, e.g. 604 gives page 6; a
             // missing or unplaced anchor gives 0 and the fixed 607 fallback.
             int page = anchor != null && anchor.BuildIndex > 0 ? anchor.BuildIndex / 100 : 0;
             if (page <= 0)
             {
-                item.BuildIndex = 607;
-                C.ResolvedBuildIndex = 607;
+                item.BuildIndex = C.BuildIndex;
+                C.ResolvedBuildIndex = C.BuildIndex;
                 Plugin.Log.LogWarning("建造栏：拿不到蓄电器锚点，退回写死的 BuildIndex=607");
                 return;
             }
@@ -247,7 +247,7 @@ namespace EnergyHub
                 // Candidates fan out from slot 10: i = 0 to 5 give 10, 9, 11, 8, 12, 7; even i
                 // from 6 give 13 to 18, which the range check rejects; odd i from 7 give 6, 5, 4,
                 // 3, 2 and 1, so all twelve slots are tried.
-                int candidate = 10 + (i % 2 == 0 ? i / 2 : -(i + 1) / 2);
+                int candidate = C.BuildIndexSlot + (i % 2 == 0 ? i / 2 : -(i + 1) / 2);
                 // Occupied ignores item 8000, so a slot the tower itself already holds counts as
                 // free.
                 if (candidate >= 1 && candidate <= 12 && !Occupied(page * 100 + candidate))
@@ -258,8 +258,8 @@ namespace EnergyHub
             }
             if (slot < 0)
             {
-                item.BuildIndex = 607;
-                C.ResolvedBuildIndex = 607;
+                item.BuildIndex = C.BuildIndex;
+                C.ResolvedBuildIndex = C.BuildIndex;
                 Plugin.Log.LogWarning("建造栏：电力页 1~12 槽全被占，退回写死的 BuildIndex=607");
                 return;
             }
@@ -300,7 +300,7 @@ namespace EnergyHub
 
             // The page comes from item 2206, then item 2209, then the tower's own BuildIndex;
             // anything outside 1 to 15 becomes page 6.
-            int page = PageOf(2206);
+            int page = PageOf(C.BuildIndexAnchor);
             if (page <= 0) page = PageOf(2209);
             if (page <= 0) page = item.BuildIndex / 100;
             if (page <= 0 || page > 15) page = 6;
@@ -310,7 +310,7 @@ namespace EnergyHub
             var used = new bool[13];
             foreach (var other in items.dataArray)
             {
-                if (other != null && other.ID != 8000 && other.BuildIndex > 0 && other.BuildIndex / 100 == page)
+                if (other != null && other.ID != C.ItemId && other.BuildIndex > 0 && other.BuildIndex / 100 == page)
                 {
                     int s = other.BuildIndex % 100;
                     if (s >= 0 && s < used.Length) used[s] = true;
@@ -328,7 +328,7 @@ namespace EnergyHub
                 }
             }
             // When every slot is taken, slot 10 is used anyway and shared with another item.
-            if (slot < 0) slot = 10;
+            if (slot < 0) slot = C.BuildIndexSlot;
 
             int buildIndex = page * 100 + slot;
             bool changed = item.BuildIndex != buildIndex;
@@ -346,7 +346,7 @@ namespace EnergyHub
                     var p = table[row, col];
                     // Every old cell holding the tower is cleared, so it shows up only once after
                     // it moves.
-                    if (p != null && p.ID == 8000) table[row, col] = null;
+                    if (p != null && p.ID == C.ItemId) table[row, col] = null;
                 }
             }
             // The item is placed only when both page and slot fall inside the grid's bounds.
@@ -411,7 +411,7 @@ namespace EnergyHub
             if (items == null || items.dataArray == null) return false;
             foreach (var p in items.dataArray)
             {
-                if (p != null && p.ID != 8000 && p.BuildIndex == buildIndex) return true;
+                if (p != null && p.ID != C.ItemId && p.BuildIndex == buildIndex) return true;
             }
             return false;
         }
@@ -508,7 +508,7 @@ namespace EnergyHub
             foreach (var p in items.dataArray)
             {
                 // Skips empty IDs, the tower itself and IDs of 12000 or more.
-                if (p == null || p.ID <= 0 || p.ID == 8000 || p.ID >= 12000) continue;
+                if (p == null || p.ID <= 0 || p.ID == C.ItemId || p.ID >= 12000) continue;
                 string raw = p.Name;
                 string translated = null;
                 // If reading the translated name throws, only the raw Name is compared.
@@ -586,13 +586,13 @@ namespace EnergyHub
                 {
                     // Any other instance carrying ID 700 counts as a clash, even if the queued
                     // model is absent.
-                    if (arr[i] != null && arr[i].ID == 700 && arr[i] != OurModel) clashes++;
+                    if (arr[i] != null && arr[i].ID == C.ModelId && arr[i] != OurModel) clashes++;
                 }
                 if (clashes > 0)
                 {
                     Plugin.Log.LogError("模型 id 700 已被其它模型占用（共 " + clashes + " 条同 id）。本建筑外观/血量会错乱 —— 请把日志发给作者，需要换一个空闲 id。");
                 }
-                else if (700 >= capacity)
+                else if (C.ModelId >= capacity)
                 {
                     Plugin.Log.LogWarning("模型 id 700 超出数组容量 " + capacity + "（原版模型变多了），正在扩容 modelArray 兜底");
                 }
@@ -618,12 +618,12 @@ namespace EnergyHub
                     }
                 }
             }
-            return FindIn<ModelProto>(LDB.models, p => p.ID == 700);
+            return FindIn<ModelProto>(LDB.models, p => p.ID == C.ModelId);
         }
 
         public static RecipeProto FindRecipe()
         {
-            return FindIn<RecipeProto>(LDB.recipes, p => p.ID == 300);
+            return FindIn<RecipeProto>(LDB.recipes, p => p.ID == C.RecipeId);
         }
 
         /// <summary>First proto of the set's dataArray that matches, or null.</summary>
@@ -656,13 +656,13 @@ namespace EnergyHub
             var items = LDB.items;
             if (items == null || items.dataArray == null) return null;
             ItemProto found = null;
-            try { found = items.Select(8000); }
+            try { found = items.Select(C.ItemId); }
             catch { found = null; }
             if (found != null) return found;
             var arr = items.dataArray;
             for (int i = 0; i < arr.Length; i++)
             {
-                if (arr[i] != null && arr[i].ID == 8000) return arr[i];
+                if (arr[i] != null && arr[i].ID == C.ItemId) return arr[i];
             }
             return null;
         }
@@ -737,28 +737,28 @@ namespace EnergyHub
         /// </summary>
         private static void RegisterStrings()
         {
-            ProtoRegistry.RegisterString("EnergyHub.Item.Name", "Interstellar Energy Hub Tower", "星际能量枢纽塔");
-            ProtoRegistry.RegisterString("EnergyHub.Model.Name", "Interstellar Energy Hub Model", "星际能量枢纽塔模型");
+            ProtoRegistry.RegisterString(C.LItemName, "Interstellar Energy Hub Tower", "星际能量枢纽塔");
+            ProtoRegistry.RegisterString(C.LModelName, "Interstellar Energy Hub Model", "星际能量枢纽塔模型");
             // Numbers are concatenated at registration; 10000.ToString("N0") uses the current
             // culture's group separator, e.g. "10,000".
-            ProtoRegistry.RegisterString("EnergyHub.Item.Desc",
-                "A megastructure that moves power between planets, and a giant accumulator.\nLevel up with the repeatable \"Pool Expansion\" node on the tech tree's Upgrade page (Graviton Matrices only). The level is save-wide, so a rebuilt tower keeps it.\nModes: Off / Battery only / Send / Receive. The last three charge from grid surplus (at most 90% of it) and discharge into a deficit; Battery only never transfers or consumes items.\nSend / Receive: a receiver must \"Connect\" to a sender in its panel, otherwise it gets nothing.\nSame star system: 1 GJ per item (Information Matrix). Cross-system: also 1 Space Warper + 1 Graviton Lens. The sender pays.\n+5% energy per item per level, at most " + 10 + " items/s per link. No items, no transfer; receivers need nothing.\nOne sender feeding several receivers splits output by demand; full pools get no share.\nPool: 100 GJ at level 1 up to 1 PJ, full charge / discharge in about 20 s, hard cap 50 TW.\nEight belt ports at the base feed the consumable slots, " + 10000.ToString("N0") + " per slot.",
-                "可在星球之间输送能量的巨型建筑，同时是一台超大蓄电器。\n等级在「科技 → 升级」页研究「能量池扩容」提升（只耗引力矩阵）；等级是存档进度，拆建不丢。\n【模式】关机 / 仅蓄电 / 发送 / 接收。后三种会自动为电网充放（最多吃空闲电的 90%）；仅蓄电不传能、不耗料。\n【传能】接收端需在面板里「连接」一台发送端，没连上的收不到。\n同星系每个耗材换 1 GJ（信息矩阵）；跨星系再加 1 空间翘曲器 + 1 引力透镜，全由发送端提供。\n每级 +5%，每条链路每秒最多扣 " + 10 + " 个；缺料即停发，接收端不放任何物品。\n【分配】一台发送端挂多台接收端时按各自缺口分配，池满的不占份额。\n【池子】1 级 100 GJ → 满级 1 PJ，满池约 20 秒充放完，功率硬顶 50 TW。\n【接口】底座前后 8 个传送带接口，耗材直接送入，每格 " + 10000.ToString("N0") + " 个。");
-            ProtoRegistry.RegisterString("EnergyHub.Recipe.Name", "Interstellar Energy Hub Tower", "星际能量枢纽塔");
-            ProtoRegistry.RegisterString("EnergyHub.Recipe.Desc",
+            ProtoRegistry.RegisterString(C.LItemDesc,
+                "A megastructure that moves power between planets, and a giant accumulator.\nLevel up with the repeatable \"Pool Expansion\" node on the tech tree's Upgrade page (Graviton Matrices only). The level is save-wide, so a rebuilt tower keeps it.\nModes: Off / Battery only / Send / Receive. The last three charge from grid surplus (at most 90% of it) and discharge into a deficit; Battery only never transfers or consumes items.\nSend / Receive: a receiver must \"Connect\" to a sender in its panel, otherwise it gets nothing.\nSame star system: 1 GJ per item (Information Matrix). Cross-system: also 1 Space Warper + 1 Graviton Lens. The sender pays.\n+5% energy per item per level, at most " + C.MaxItemsPerSec + " items/s per link. No items, no transfer; receivers need nothing.\nOne sender feeding several receivers splits output by demand; full pools get no share.\nPool: 100 GJ at level 1 up to 1 PJ, full charge / discharge in about 20 s, hard cap 50 TW.\nEight belt ports at the base feed the consumable slots, " + C.SlotStackMax.ToString("N0") + " per slot.",
+                "可在星球之间输送能量的巨型建筑，同时是一台超大蓄电器。\n等级在「科技 → 升级」页研究「能量池扩容」提升（只耗引力矩阵）；等级是存档进度，拆建不丢。\n【模式】关机 / 仅蓄电 / 发送 / 接收。后三种会自动为电网充放（最多吃空闲电的 90%）；仅蓄电不传能、不耗料。\n【传能】接收端需在面板里「连接」一台发送端，没连上的收不到。\n同星系每个耗材换 1 GJ（信息矩阵）；跨星系再加 1 空间翘曲器 + 1 引力透镜，全由发送端提供。\n每级 +5%，每条链路每秒最多扣 " + C.MaxItemsPerSec + " 个；缺料即停发，接收端不放任何物品。\n【分配】一台发送端挂多台接收端时按各自缺口分配，池满的不占份额。\n【池子】1 级 100 GJ → 满级 1 PJ，满池约 20 秒充放完，功率硬顶 50 TW。\n【接口】底座前后 8 个传送带接口，耗材直接送入，每格 " + C.SlotStackMax.ToString("N0") + " 个。");
+            ProtoRegistry.RegisterString(C.LRecipeName, "Interstellar Energy Hub Tower", "星际能量枢纽塔");
+            ProtoRegistry.RegisterString(C.LRecipeDesc,
                 "Assemble an Interstellar Energy Hub from power exchangers, ray receivers, accumulators and processors.",
                 "用能量枢纽、射线接收站、蓄电器与处理器组件组装一台星际能量枢纽塔。");
-            ProtoRegistry.RegisterString("EnergyHub.Tech.Name", "Interstellar Energy Hub Tower", "星际能量枢纽塔");
-            ProtoRegistry.RegisterString("EnergyHub.Tech.Desc",
+            ProtoRegistry.RegisterString(C.LTechName, "Interstellar Energy Hub Tower", "星际能量枢纽塔");
+            ProtoRegistry.RegisterString(C.LTechDesc,
                 "Engineers finally worked out how to fold a power grid through a warper lane. Unlocks the Interstellar Energy Hub: a glass prism tower that stores energy like a giant accumulator, beams it to another planet, and receives it on the other side.\nResearched with Information Matrices.",
-                "把整座电网折叠进翘曲通道的第一次成功尝试。\n\n解锁「星际能量枢纽塔」的建造与手工组装：\n· 池子是一台超大容量蓄电器，发送 / 接收时自动为电网充放电（1 级 100 GJ，满级 1 PJ，功率随等级提升、硬顶 50 TW）；\n· 可在恒星系内 / 跨恒星系点对点输送能量，速率由能量池等级决定；\n· 接收端接入本地电网，把远方的电直接喂进工厂。\n\n研究消耗：信息矩阵。\n建造材料：能量枢纽 ×5、射线接收站 ×5、蓄电器 ×100、处理器组件 ×5。\n\n能量池扩容在「升级」页的「能量池扩容」节点上研究（可重复 " + 19 + " 次，只消耗引力矩阵）。");
-            ProtoRegistry.RegisterString("EnergyHub.Tech.Conclusion", "Unlocks the Interstellar Energy Hub.", "解锁「星际能量枢纽塔」的建造与手工组装。");
-            ProtoRegistry.RegisterString("EnergyHub.PoolTech.Name", "Pool Expansion", "能量池扩容");
+                "把整座电网折叠进翘曲通道的第一次成功尝试。\n\n解锁「星际能量枢纽塔」的建造与手工组装：\n· 池子是一台超大容量蓄电器，发送 / 接收时自动为电网充放电（1 级 100 GJ，满级 1 PJ，功率随等级提升、硬顶 50 TW）；\n· 可在恒星系内 / 跨恒星系点对点输送能量，速率由能量池等级决定；\n· 接收端接入本地电网，把远方的电直接喂进工厂。\n\n研究消耗：信息矩阵。\n建造材料：能量枢纽 ×5、射线接收站 ×5、蓄电器 ×100、处理器组件 ×5。\n\n能量池扩容在「升级」页的「能量池扩容」节点上研究（可重复 " + C.PoolTechSteps + " 次，只消耗引力矩阵）。");
+            ProtoRegistry.RegisterString(C.LTechConclusion, "Unlocks the Interstellar Energy Hub.", "解锁「星际能量枢纽塔」的建造与手工组装。");
+            ProtoRegistry.RegisterString(C.LPoolTechName, "Pool Expansion", "能量池扩容");
             // The cost figures are computed once, when the string is built here.
-            ProtoRegistry.RegisterString("EnergyHub.PoolTech.Desc",
-                "Reinforce the shell of the energy pool with graviton lattices: every step raises the capacity and the charge / discharge power of every Interstellar Energy Hub in this save. Repeatable " + 19 + " times (up to level " + 20 + "); each step costs " + C.PoolTechCostOf(1) + " → " + C.PoolTechCostOf(19) + " Graviton Matrices.",
-                "用引力晶格加固能量池的外壳：每研究一次，本存档里**所有**星际能量枢纽塔的容量与充放功率一起提升。\n\n· 共可研究 " + 19 + " 次，能量池最高 " + 20 + " 级（100 GJ → 1 PJ，功率硬顶 50 TW）；\n· 每次消耗 " + C.PoolTechCostOf(1) + " → " + C.PoolTechCostOf(19) + " 个引力矩阵，合计 " + C.TotalPoolTechCost() + " 个；\n· 等级是存档级研究进度：拆掉重建的塔自动就是当前等级，不用重新投入。");
-            ProtoRegistry.RegisterString("EnergyHub.PoolTech.Conclusion", "All hubs gain one more pool level.", "本存档所有能量枢纽塔的能量池 +1 级。");
+            ProtoRegistry.RegisterString(C.LPoolTechDesc,
+                "Reinforce the shell of the energy pool with graviton lattices: every step raises the capacity and the charge / discharge power of every Interstellar Energy Hub in this save. Repeatable " + C.PoolTechSteps + " times (up to level " + C.MaxPoolLevel + "); each step costs " + C.PoolTechCostOf(1) + " → " + C.PoolTechCostOf(C.PoolTechSteps) + " Graviton Matrices.",
+                "用引力晶格加固能量池的外壳：每研究一次，本存档里**所有**星际能量枢纽塔的容量与充放功率一起提升。\n\n· 共可研究 " + C.PoolTechSteps + " 次，能量池最高 " + C.MaxPoolLevel + " 级（100 GJ → 1 PJ，功率硬顶 50 TW）；\n· 每次消耗 " + C.PoolTechCostOf(1) + " → " + C.PoolTechCostOf(C.PoolTechSteps) + " 个引力矩阵，合计 " + C.TotalPoolTechCost() + " 个；\n· 等级是存档级研究进度：拆掉重建的塔自动就是当前等级，不用重新投入。");
+            ProtoRegistry.RegisterString(C.LPoolTechConclusion, "All hubs gain one more pool level.", "本存档所有能量枢纽塔的能量池 +1 级。");
         }
 
         /// <summary>

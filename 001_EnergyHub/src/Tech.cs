@@ -11,7 +11,7 @@ namespace EnergyHub
     internal static class Tech
     {
         /// PreAdd 时申请的科技 id
-        private const int DefaultTechId = 1999;
+        private const int DefaultTechId = C.TechFixedId;
 
         /// <summary>
         /// Skeleton handed to LDBTool; Layout may replace it with the instance actually found in
@@ -41,11 +41,11 @@ namespace EnergyHub
             var p = new TechProto
             {
                 ID = DefaultTechId,
-                Name = "EnergyHub.Tech.Name",
+                Name = C.LTechName,
                 SID = "",
                 sid = "",
-                Desc = "EnergyHub.Tech.Desc",
-                Conclusion = "EnergyHub.Tech.Conclusion",
+                Desc = C.LTechDesc,
+                Conclusion = C.LTechConclusion,
                 Published = true,
                 IsHiddenTech = false,
                 IsObsolete = false,
@@ -55,7 +55,7 @@ namespace EnergyHub
                 PreTechsMax = false,
                 PropertyOverrideItems = new int[0],
                 PropertyItemCounts = new int[0],
-                UnlockRecipes = new[] { 300 },
+                UnlockRecipes = new[] { C.RecipeId },
                 UnlockFunctions = new int[0],
                 UnlockValues = new double[0],
                 AddItems = new int[0],
@@ -68,7 +68,7 @@ namespace EnergyHub
                 LevelCoef1 = 0,
                 LevelCoef2 = 0,
                 HashNeeded = 216_000,
-                IconPath = "Icons/Tech/1512",
+                IconPath = C.TechIconFallback,
                 IconTag = "",
                 Position = Vector2.zero
             };
@@ -88,7 +88,7 @@ namespace EnergyHub
             // The id counts as ours if it is the same instance or carries our Name key, because
             // table building may substitute an equal copy.
             var ours = ourId != null && (ReferenceEquals(ourId, _ours)
-                                         || string.Equals(ourId.Name, "EnergyHub.Tech.Name", StringComparison.Ordinal));
+                                         || string.Equals(ourId.Name, C.LTechName, StringComparison.Ordinal));
             if (ours)
             {
                 // 建表时可能换成了内容相同的另一个对象，按本地化 key 认回来
@@ -153,7 +153,7 @@ namespace EnergyHub
             // Research cost copies the anchor's level-0 hash, so the node costs the same as the
             // tech it follows.
             self.HashNeeded = src.GetHashNeeded(0);
-            self.IconPath = string.IsNullOrEmpty(src.IconPath) ? "Icons/Tech/1512" : src.IconPath;
+            self.IconPath = string.IsNullOrEmpty(src.IconPath) ? C.TechIconFallback : src.IconPath;
             self.IconTag = "";
             self.Published = true;
             self.IsHiddenTech = false;
