@@ -1502,7 +1502,7 @@ namespace EnergyHub
             long crossBudget = Math.Min(warper, lens) * perItem;
             bool sameStarved = matrix <= 0;
             bool crossStarved = warper <= 0 || lens <= 0;
-            long freeLeft = (long)((double)freeBase * (double)C.NoItemRate);
+            long freeLeft = (long)((double)freeBase * C.NoItemRate);
 
             _sendBuf.Clear();
             for (int t = 0; t < targets.Count; t++)
@@ -1558,7 +1558,7 @@ namespace EnergyHub
                 {
                     var tgt = _sendBuf[k];
                     if (tgt.room <= 0) continue;
-                    long share = (long)((double)remaining * (double)tgt.weight / weightSum);
+                    long share = (long)((double)remaining * tgt.weight / weightSum);
                     if (share <= 0) share = 1;
                     if (share > tgt.room) share = tgt.room;
                     if (share > budget) share = budget;
@@ -1575,7 +1575,7 @@ namespace EnergyHub
                             info.starveNeed = need;
                             continue;
                         }
-                        long free = (long)((double)share * (double)C.NoItemRate);
+                        long free = (long)((double)share * C.NoItemRate);
                         if (free <= 0)
                         {
                             info.itemStarved = true;
@@ -1623,7 +1623,7 @@ namespace EnergyHub
                 var recv = Get(tgt.planet, tgt.entity);
                 if (recv == null) continue;
                 recv.granted = tgt.grant;
-                recv.grantedPct = total > 0 ? (float)((double)tgt.grant / (double)total) : 0f;
+                recv.grantedPct = total > 0 ? (float)((double)tgt.grant / total) : 0f;
             }
             return total;
         }
@@ -2093,7 +2093,7 @@ namespace EnergyHub
             }
 
             double acc = crossStar ? info.costAccCross : info.costAccSame;
-            acc += (double)energy / (double)perItem;
+            acc += (double)energy / perItem;
             int due = (int)Math.Floor(acc);
             if (due > info.chargeQuota) due = info.chargeQuota;
             if (due <= 0)
