@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
 using NebulaAPI;
 using NebulaAPI.Packets;
 
@@ -50,15 +48,7 @@ namespace EnergyHub.Nebula
             var session = NebulaModAPI.MultiplayerSession;
             if (session == null || session.Network == null) return;
 
-            byte[] data;
-            using (var ms = new MemoryStream(4096))
-            {
-                using (var bw = new BinaryWriter(ms))
-                {
-                    bw.Write(HubManager.BuildSnapshot(-1) ?? new byte[0]);
-                }
-                data = ms.ToArray();
-            }
+            byte[] data = HubManager.BuildSnapshot(-1) ?? new byte[0];
             // A 4-byte payload counts as having no hub states, so nothing is sent; only payloads
             // longer than 4 bytes are broadcast.
             if (data.Length <= 4) return; // 没有可广播的枢纽状态
