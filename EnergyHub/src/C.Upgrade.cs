@@ -10,8 +10,8 @@ namespace EnergyHub
     {
         public const int UpgradeCost = 1000;                   // 蓄电器 ×1000
         public const int UpgradeItem = 2206;
-        public const int UpgradeCost2 = 2000;
-        public const int UpgradeItem2 = 6005;
+        public const int UpgradeMatCost = 2000;
+        public const int UpgradeMatItem = 6005;
 
         public const int BoostItem = 1143;                     // 增产剂Mk.III
         public const float BoostRate = 2f;
@@ -39,7 +39,7 @@ namespace EnergyHub
             return UpTierAcc[UpgradeTierOf(level)];
         }
 
-        public static int UpgradeCost2Of(int level)
+        public static int UpgradeMatCostOf(int level)
         {
             if (level >= MaxPoolLevel) return 0;
             if (level < 1) level = 1;
@@ -53,11 +53,11 @@ namespace EnergyHub
             for (int lv = 1; lv < MaxPoolLevel; lv++) sum += UpgradeCostOf(lv);
             return sum;
         }
-        public static int TotalUpgradeCost2()
+        public static int TotalUpgradeMatCost()
         {
             int sum = 0;
             // The same sum over the material table: 4×(2000+3200+5000+7800)+3×12000 = 108000.
-            for (int lv = 1; lv < MaxPoolLevel; lv++) sum += UpgradeCost2Of(lv);
+            for (int lv = 1; lv < MaxPoolLevel; lv++) sum += UpgradeMatCostOf(lv);
             return sum;
         }
 

@@ -15,6 +15,6 @@ namespace EnergyHub
         public long upMat;
         public float absorbTimer;
         public int UpgradeNeed { get { return C.UpgradeCostOf(level); } }
-        public int UpgradeNeed2 { get { return C.UpgradeCost2Of(level); } }
+        public int UpgradeMatNeed { get { return C.UpgradeMatCostOf(level); } }
     }
 }

@@ -335,7 +335,7 @@ namespace EnergyHub
                     // The per-tick transfer cap scales with frame time as 60 ticks per second,
                     // clamped to 0.2..3×. Example: dt = 1/30 s gives a 2× cap; a long stall stops
                     // at 3×.
-                    long cap = (long)(HubConst.TransferPerTickOf(info.level) * Mathf.Clamp(dt * 60f, 0.2f, 3f));
+                    long cap = (long)(C.TransferPerTickOf(info.level) * Mathf.Clamp(dt * 60f, 0.2f, 3f));
                     // Grows the slot storage to 84 cells before belts are pulled, so new item
                     // kinds have a place.
                     EnsureSlotSize(GetStorage(factory, ed.storageId));
@@ -449,7 +449,7 @@ namespace EnergyHub
                             if (freeRoom < 0) freeRoom = 0;
                             // ExchangePerTickOf × 60 is the per-second rate; the hub's own demand
                             // is capped at 5 s of that or its free room.
-                            long myRate = HubConst.ExchangePerTickOf(info.level) * 60;
+                            long myRate = C.ExchangePerTickOf(info.level) * 60;
                             long myWant = Math.Min(freeRoom, myRate * 5);
                             long gridWant = 0;
                             if (exc.networkId > 0 && exc.networkId < ps.netPool.Length)
@@ -577,11 +577,11 @@ namespace EnergyHub
             if (info == null) return;
             if (info.level < 1) info.level = 1;
             if (info.level > 20) info.level = 20;
-            long cap = HubConst.PoolOf(info.level);
+            long cap = C.PoolOf(info.level);
             // Fields are assigned only when the value differs.
             if (exc.maxPoolEnergy != cap) exc.maxPoolEnergy = cap;
             if (exc.currPoolEnergy > cap) exc.currPoolEnergy = cap;
-            long rate = HubConst.ExchangePerTickOf(info.level);
+            long rate = C.ExchangePerTickOf(info.level);
             if (exc.energyPerTick != rate) exc.energyPerTick = rate;
         }
 
@@ -607,7 +607,7 @@ namespace EnergyHub
             int matId = Items.GravitonMatrix;
             // Both materials are checked first; nothing is consumed unless both budgets cover the
             // need.
-            int matNeed = info.UpgradeNeed2;
+            int matNeed = info.UpgradeMatNeed;
             // 先把卡槽里已有的升级材料吸进各自的投入池——已投 + 背包一起核
             AbsorbUpgradeItems(info, factory, storageId);
             // The budget is what has been invested plus what is in the bag. Example: 30 invested +
@@ -634,9 +634,9 @@ namespace EnergyHub
             info.storageDir = 0;
             info.storageHold = 0f;
             Plugin.Log.LogInfo("枢纽 #" + info.entityId + "（星球 " + info.planetId + "）能量池升级到 " + info.level + " 级："
-                + "容量 " + info.Capacity + " J，功率 " + HubConst.ExchangePerTickOf(info.level) + " J/tick，"
+                + "容量 " + info.Capacity + " J，功率 " + C.ExchangePerTickOf(info.level) + " J/tick，"
                 + "消耗 " + Items.Name(accId) + " ×" + accNeed + " + " + Items.Name(matId) + " ×" + matNeed
-                + "（下一级需 " + HubConst.UpgradeCostOf(info.level) + " + " + HubConst.UpgradeCost2Of(info.level) + "）");
+                + "（下一级需 " + C.UpgradeCostOf(info.level) + " + " + C.UpgradeMatCostOf(info.level) + "）");
             msg = "升级成功：能量池 " + info.level + " 级，" + UI.FmtEnergy(info.Capacity);
             return true;
         }
@@ -647,7 +647,7 @@ namespace EnergyHub
             if (info == null || factory == null || storageId <= 0) return;
             if (info.level >= 20) return;
             AbsorbUpgradeOne(info, factory, storageId, 2206, info.UpgradeNeed, true);
-            AbsorbUpgradeOne(info, factory, storageId, Items.GravitonMatrix, info.UpgradeNeed2, false);
+            AbsorbUpgradeOne(info, factory, storageId, Items.GravitonMatrix, info.UpgradeMatNeed, false);
         }
 
         private static void AbsorbUpgradeOne(HubInfo info, PlanetFactory factory, int storageId, int itemId, int need, bool isAcc)
@@ -692,7 +692,7 @@ namespace EnergyHub
             if (info.level >= 20) return 0;
             AbsorbUpgradeItems(info, factory, storageId);
             bool isAcc = itemId == 2206;
-            int need = isAcc ? info.UpgradeNeed : info.UpgradeNeed2;
+            int need = isAcc ? info.UpgradeNeed : info.UpgradeMatNeed;
             long have = isAcc ? info.upAcc : info.upMat;
             long left = need - have;
             // Returns 0 when this material's pool already meets its need.
@@ -1009,7 +1009,7 @@ namespace EnergyHub
         // 充电时功率不超过电网的空闲能量
         private static void ApplyChargeCap(HubInfo info, ref PowerExchangerComponent exc, int dir, PowerSystem ps)
         {
-            long rate = HubConst.ExchangePerTickOf(info.level);
+            long rate = C.ExchangePerTickOf(info.level);
             if (dir > 0 && exc.networkId > 0 && exc.networkId < ps.netPool.Length)
             {
                 PowerNetwork net = ps.netPool[exc.networkId];
@@ -1053,7 +1053,7 @@ namespace EnergyHub
                 r.grantedPct = 0f;
                 // Each receiver's pending energy is capped by PendingCapOf for its level. A full
                 // receiver gets no weight.
-                long room = HubConst.PendingCapOf(r.level) - GetPending(tp, te);
+                long room = C.PendingCapOf(r.level) - GetPending(tp, te);
                 if (room <= 0) continue;
                 long want;
                 // Stale or missing demand falls back to 5 s at the receiver's exchange rate, with
@@ -1064,7 +1064,7 @@ namespace EnergyHub
                 }
                 else
                 {
-                    want = HubConst.ExchangePerTickOf(r.level) * 60 * 5;
+                    want = C.ExchangePerTickOf(r.level) * 60 * 5;
                     if (want < 200000000L) want = 200000000L;
                 }
                 if (want > room) want = room;

@@ -789,7 +789,7 @@ namespace EnergyHub
                     ? "发送：抽电网的电存池，接收端「连接」后外送；卡槽放「三级增产剂 Mk.III」可提速 ×2。"
                     : mode == HubMode.Idle ? "待机：能量池保持当前电量，不参与电网充放与星际传输。"
                     : "接收：在列表点「连接」选一台发送终端；跨星系链路的翘曲消耗由发送端提供。";
-                _hintText.text += "\n升级 本级 " + C.UpgradeCostOf(info.level) + " 蓄电器 + " + C.UpgradeCost2Of(info.level)
+                _hintText.text += "\n升级 本级 " + C.UpgradeCostOf(info.level) + " 蓄电器 + " + C.UpgradeMatCostOf(info.level)
                                 + " 引力矩阵（自动累积）";
             }
 
@@ -890,7 +890,7 @@ namespace EnergyHub
             if (_upCell2 != null) _upCell2.itemId = Items.GravitonMatrix;
 
             int cost = C.UpgradeCostOf(info.level);
-            int cost2 = C.UpgradeCost2Of(info.level);
+            int cost2 = C.UpgradeMatCostOf(info.level);
             // Progress counts what is already invested, what sits in the hub's storage and what is
             // in the player's bag. The upgrade button can light up before the items are actually
             // handed in.

@@ -341,7 +341,7 @@ namespace EnergyHub
                 "Receivers connect to a sending unit directly; transfers consume Information Matrices (Space Warpers + Graviton Lenses across star systems).\n" +
                 "One sender can feed several receivers: output is split by what each receiver can actually absorb, so a full pool gets nothing and idle share is re-handed.\n" +
                 "Drop Proliferator Mk.III into the boost slot to double the interstellar transfer rate.\n" +
-                "The internal pool grows from 100 GJ to 1 PJ over 20 levels; the material cost steps up every 4 levels (" + C.UpgradeCostOf(1) + " Accumulators + " + C.UpgradeCost2Of(1) + " Graviton Matrices at levels 1-4, up to " + C.UpgradeCostOf(17) + " + " + C.UpgradeCost2Of(17) + " at the top tier, both required). Items fed by belt are accumulated into an upgrade pool, so no single delivery has to cover a whole level. Charge / discharge power grows with the level, capped at 50 TW.\n" +
+                "The internal pool grows from 100 GJ to 1 PJ over 20 levels; the material cost steps up every 4 levels (" + C.UpgradeCostOf(1) + " Accumulators + " + C.UpgradeMatCostOf(1) + " Graviton Matrices at levels 1-4, up to " + C.UpgradeCostOf(17) + " + " + C.UpgradeMatCostOf(17) + " at the top tier, both required). Items fed by belt are accumulated into an upgrade pool, so no single delivery has to cover a whole level. Charge / discharge power grows with the level, capped at 50 TW.\n" +
                 "Eight belt ports at the base (4 front + 4 back) feed the consumable slots.",
                 "可在星球之间直接输送能量的巨型建筑，同时也能当一台超大容量的蓄电器使用。\n" +
                 "在科技树「能量枢纽」科技（解锁能量枢纽建筑那条）右下方一格解锁「星际能量枢纽塔」，节点挂在卫星配电系统正下方（研究需消耗信息矩阵）；找不到该节点时退回「信息矩阵」后面。解锁后才能制造与建造。\n" +
@@ -362,7 +362,7 @@ namespace EnergyHub
                 "【传输提速】卡槽里放「三级增产剂 Mk.III」，星际传输速率 ×2，提速期间每秒消耗 1 个，取完自动回到普通速率。\n" +
                 "\n" +
                 "【能量池升级】卡槽里放入「蓄电器」与「引力矩阵」，共 " + 20 +
-                " 级，材料按阶梯递增：1~4 级每级 " + C.UpgradeCostOf(1) + " 蓄电器 + " + C.UpgradeCost2Of(1) + " 引力矩阵，之后每 4 级抬高一次，最高一档 " + C.UpgradeCostOf(17) + " 蓄电器 + " + C.UpgradeCost2Of(17) + " 引力矩阵（两种都要）。送进卡槽的材料会自动累积到升级进度池，不必一次凑齐，攒够再点升级。\n" +
+                " 级，材料按阶梯递增：1~4 级每级 " + C.UpgradeCostOf(1) + " 蓄电器 + " + C.UpgradeMatCostOf(1) + " 引力矩阵，之后每 4 级抬高一次，最高一档 " + C.UpgradeCostOf(17) + " 蓄电器 + " + C.UpgradeMatCostOf(17) + " 引力矩阵（两种都要）。送进卡槽的材料会自动累积到升级进度池，不必一次凑齐，攒够再点升级。\n" +
                 "1 级 100 GJ，容量逐级指数增长，满级 1 PJ；充/放功率随容量提升（满池约 20 秒充满），功率硬顶 50 TW。\n" +
                 "\n" +
                 "【传送带接口】底座前后各有 4 个接口（共 8 个进口），消耗品可以直接用传送带送进来。");

@@ -25,7 +25,7 @@ public class LevelTableTests
         Assert.Equal(0, C.PoolTechCostOf(C.MaxPoolLevel));
         Assert.Equal(418000, C.TotalPoolTechCost());
         Assert.Equal(38100, C.TotalUpgradeCost());
-        Assert.Equal(108000, C.TotalUpgradeCost2());
+        Assert.Equal(108000, C.TotalUpgradeMatCost());
         Assert.Equal((long)1e9, C.EnergyPerItemAt(0));
     }
 }
