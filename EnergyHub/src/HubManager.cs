@@ -85,8 +85,8 @@ namespace EnergyHub
             long sum = 0;
             foreach (var kv in _pending)
             {
-                var planetId2 = (int)(kv.Key >> 32);
-                if (planetId2 == planetId) sum += kv.Value;
+                var keyPlanetId = (int)(kv.Key >> 32);
+                if (keyPlanetId == planetId) sum += kv.Value;
             }
             return sum;
         }
@@ -663,13 +663,13 @@ namespace EnergyHub
             if (_byPlanet.Count == 0) return;
             // 客户端在主机未加载该星球时上报的卡槽记录，等主机端加载到该枢纽后对账一次。
             foreach (var inner in _byPlanet.Values)
-                foreach (var info2 in inner.Values)
-                    if (info2.needReconcile
-                        && StorageIdOf(FactoryOf(info2.planetId), info2.entityId) > 0)
+                foreach (var info in inner.Values)
+                    if (info.needReconcile
+                        && StorageIdOf(FactoryOf(info.planetId), info.entityId) > 0)
                     {
-                        MirrorSlots(info2);
-                        info2.needReconcile = false;
-                        Plugin.Log.LogInfo($"[联机] 枢纽 #{info2.entityId}（星球 {info2.planetId}）已加载到主机端，按离线期间的记录对账：矩阵={info2.slotMatrix} 翘曲器={info2.slotWarper} 透镜={info2.slotLens}");
+                        MirrorSlots(info);
+                        info.needReconcile = false;
+                        Plugin.Log.LogInfo($"[联机] 枢纽 #{info.entityId}（星球 {info.planetId}）已加载到主机端，按离线期间的记录对账：矩阵={info.slotMatrix} 翘曲器={info.slotWarper} 透镜={info.slotLens}");
                     }
             // 广播前把实际卡槽库存读入记录。
             foreach (var planet in _byPlanet)

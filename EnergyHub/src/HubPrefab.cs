@@ -212,16 +212,16 @@ namespace EnergyHub
         private static void BuildColliders(GameObject root)
         {
             // 碰撞：Build 用触发体，Physics 用略小的实心体
-            GameObject so = new GameObject("collider-build");
-            so.transform.SetParent(root.transform, false);
-            var trig = so.AddComponent<BoxCollider>();
+            GameObject buildObj = new GameObject("collider-build");
+            buildObj.transform.SetParent(root.transform, false);
+            var trig = buildObj.AddComponent<BoxCollider>();
             trig.isTrigger = true;
             trig.center = new Vector3(0f, 16f, 0f);
             trig.size = new Vector3(8.6f, C.Height, 8.6f);
 
-            GameObject so2 = new GameObject("collider-physics");
-            so2.transform.SetParent(root.transform, false);
-            var phys = so2.AddComponent<BoxCollider>();
+            GameObject physObj = new GameObject("collider-physics");
+            physObj.transform.SetParent(root.transform, false);
+            var phys = physObj.AddComponent<BoxCollider>();
             phys.isTrigger = false;
             phys.center = new Vector3(0f, 16f, 0f);
             // Solid box is 8.17 wide, slightly inside the 8.6 trigger, so the build check sees the
