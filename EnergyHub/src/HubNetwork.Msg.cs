@@ -33,19 +33,19 @@ namespace EnergyHub
             NebulaModAPI.RegisterPackets(typeof(MP).Assembly);
             // Only clients ask for state; on the host or in single player the handler returns at
             // once. A send failure is logged and not retried.
-            NebulaModAPI.OnPlanetLoadRequest += (Action<int>)delegate(int planetId)
+            NebulaModAPI.OnPlanetLoadRequest += delegate(int planetId)
             {
                 if (!IsClient) { return; }
                 try
                 {
-                    NebulaModAPI.MultiplayerSession.Network.SendPacket<HubRequestPacket>(new HubRequestPacket(planetId));
+                    NebulaModAPI.MultiplayerSession.Network.SendPacket(new HubRequestPacket(planetId));
                 }
                 catch (Exception ex)
                 {
                     Plugin.Log.LogWarning(string.Format("[联机] 请求星球 {0} 的枢纽状态失败: {1}", planetId, ex.Message));
                 }
             };
-            NebulaModAPI.OnPlanetLoadFinished += (Action<int>)delegate(int planetId)
+            NebulaModAPI.OnPlanetLoadFinished += delegate(int planetId)
             {
                 if (!IsClient) { return; }
                 HubManager.FlushPendingPlanet(planetId);
@@ -128,7 +128,7 @@ namespace EnergyHub
             if (packet == null || !Active) { return false; }
             try
             {
-                NebulaModAPI.MultiplayerSession.Network.SendPacket<HubStatePacket>(packet);
+                NebulaModAPI.MultiplayerSession.Network.SendPacket(packet);
                 return true;
             }
             catch (Exception ex)
@@ -193,7 +193,7 @@ namespace EnergyHub
                 MP.Dispatch(packet.Data, false, false, control);
                 // Relay failures are swallowed because the host has already applied the update
                 // locally.
-                try { NebulaModAPI.MultiplayerSession.Network.SendPacket<HubStatePacket>(packet); }
+                try { NebulaModAPI.MultiplayerSession.Network.SendPacket(packet); }
                 catch { }
                 return;
             }
@@ -233,7 +233,7 @@ namespace EnergyHub
                 return;
             }
             if (data == null || data.Length == 0) { return; }
-            try { conn.SendPacket<HubStatePacket>(new HubStatePacket(0, data)); }
+            try { conn.SendPacket(new HubStatePacket(0, data)); }
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning("[联机] 回发枢纽快照失败: " + ex.Message);
