@@ -659,7 +659,7 @@ namespace EnergyHub
             if (!MP.Active || !MP.IsHost) return;
             _bcastTimer -= dt;
             if (_bcastTimer > 0f) return;
-            _bcastTimer = 0.5f;
+            _bcastTimer = MP.BroadcastInterval;
             if (_byPlanet.Count == 0) return;
             // 客户端在主机未加载该星球时上报的卡槽记录，等主机端加载到该枢纽后对账一次。
             foreach (var inner in _byPlanet.Values)
@@ -716,8 +716,7 @@ namespace EnergyHub
                 using (var ms = new MemoryStream(data))
                 using (var r = new BinaryReader(ms))
                 {
-                    const int SnapshotProto = 5;
-                    if (r.ReadInt32() != SnapshotProto) return;   // 不同版本不传，避免把内容读错
+                    if (r.ReadInt32() != ProtocolVersion) return;   // 不同版本不传，避免把内容读错
                     if (r.ReadInt32() > 0)        // 枢纽个数：0 就不必记
                     {
                         int pid = r.ReadInt32();  // 打头那条记录的 planetId
