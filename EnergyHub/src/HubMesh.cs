@@ -450,7 +450,7 @@ namespace EnergyHub
             float topY = 0.87f;
             float topHalf = (C.PortHeight - C.PortInnerTop) * 0.5f;
             float bottomY = 0.07f;
-            int perSide = 4;
+            int perSide = HubPrefab.PortsPerSide;
 
             for (int side = 0; side < 2; side++)
             {
