@@ -170,8 +170,8 @@ namespace EnergyHub
             if (_spotIdle != null) SetTint(_spotIdle, IdleTint * (0.94f + 0.06f * Mathf.Sin(now * 1.2f)));
             if (_coreMatSend != null) SetTint(_coreMatSend, CoreSendTint);
             if (_coreMatRecv != null) SetTint(_coreMatRecv, CoreRecvTint);
-            if (_wormCore != null) SetTint(_wormCore, WormCoreTint * (OrbR + 0.1f * Mathf.Sin(now * 3.9f)));
-            if (_wormEdge != null) SetTint(_wormEdge, WormEdgeTint * (OrbR + 0.1f * Mathf.Sin(now * 3.1f + 1.7f)));
+            if (_wormCore != null) SetTint(_wormCore, WormCoreTint * (0.9f + 0.1f * Mathf.Sin(now * 3.9f)));
+            if (_wormEdge != null) SetTint(_wormEdge, WormEdgeTint * (0.9f + 0.1f * Mathf.Sin(now * 3.1f + 1.7f)));
             if (_orbMat != null) SetTint(_orbMat, Color.white * (0.94f + 0.06f * Mathf.Sin(now * 2.2f)));
 
             if (_insts.Count == 0) return;
